@@ -1,0 +1,8 @@
+namespace Einsatzklar.Infrastructure.Programm;
+
+public enum Betriebsart
+{
+    Normal,
+    Abnahme,
+    Integrationstest,
+}
