@@ -244,7 +244,7 @@ public static class ServiceCollectionExtensions
         services.AddSingleton(sp => new TestVorgangsVerwaltung(
             new EfAuftragRepository(sp.GetRequiredService<TestDatenbank>()),
             sp.GetRequiredService<BranchenVerwaltung>(),
-            log: sp.GetService<ILogger<TestVorgangsVerwaltung>>()));
+            logger: sp.GetService<ILogger<TestVorgangsVerwaltung>>()));
 
         return services;
     }

@@ -28,7 +28,7 @@ public class Auftrag
     /// Materialarten des CRM: „SERVICE" (Wartung), „REPAIR"
     /// (Reparatur), „PROJECT" (neues Projekt) oder „UNKLAR" (ADR-0007).
     /// </summary>
-    public string Aufgabe { get; init; }
+    public string? Aufgabe { get; init; }
 
     /// <summary>
     /// Ob die Angaben des Vorgangs unvollständig sind; <c>null</c>, wenn keine
@@ -44,7 +44,7 @@ public class Auftrag
     /// <summary>
     /// Freitext-Gesprächsverlauf inkl. Zeitstempel und Sprecherangabe.
     /// </summary>
-    public string Gespraechsverlauf { get; set; }
+    public string? Gespraechsverlauf { get; set; }
 
     // ── Vorgangs-Zusammenfassung + Daten ─────────────────────────────────────
     /// <summary>
@@ -62,17 +62,17 @@ public class Auftrag
     /// <summary>
     /// Ordnungsdimension „Gewerk" (ADR-0006) — als Daten, nicht als Vorgangsart.
     /// </summary>
-    public string Gewerk { get; set; }
+    public string? Gewerk { get; set; }
 
     /// <summary>
     /// Ort des Einsatzes (ADR-0007).
     /// </summary>
-    public string Einsatzadresse { get; set; }
+    public string? Einsatzadresse { get; set; }
 
     /// <summary>
     /// Gesprochene Rückrufnummer, falls der Anrufer eine angibt (ADR-0007).
     /// </summary>
-    public string Rueckrufwunsch { get; set; }
+    public string? Rueckrufwunsch { get; set; }
 
     public Dringlichkeit Dringlichkeit { get; set; }
     public Kanal Kanal { get; init; }
@@ -87,15 +87,15 @@ public class Auftrag
     public DateTimeOffset? FreigegebenAm { get; private set; }
     public DateTimeOffset? ErledigtAm { get; private set; }
     public DateTimeOffset? CrmUebertragenAm { get; private set; }
-    public string CrmFehler { get; private set; }
+    public string? CrmFehler { get; private set; }
     public DateTimeOffset? EmailGesendetAm { get; private set; }
-    public string EmailFehler { get; private set; }
+    public string? EmailFehler { get; private set; }
     /// <summary>Wann die Notfallmail gesendet wurde — bleibt gefüllt auch nach
     /// Freigabe und Erledigung.</summary>
     public DateTimeOffset? NotfallmailGesendetAm { get; private set; }
     /// <summary>Fingerabdruck des zuletzt gemeldeten Stands — gegen Doppelmeldungen
     /// bei unverändertem Stand.</summary>
-    public string NotfallmailFingerabdruck { get; private set; }
+    public string? NotfallmailFingerabdruck { get; private set; }
 
     /// <summary>
     /// Gesprächsverlauf löschen — löst keinen Statusübergang aus (ADR-0010).
@@ -158,14 +158,14 @@ public class Auftrag
     /// <summary>Speicher-Wiederherstellung (ADR-0011) — kein Geschäftspfad.</summary>
     internal static Auftrag Wiederherstellen(
         Guid id,
-        Kunde kunde, string anliegen, string gewerk, string einsatzadresse, string rueckrufwunsch,
-        Dringlichkeit dringlichkeit, Kanal kanal, string zusammenfassung, string gespraechsverlauf,
+        Kunde kunde, string anliegen, string? gewerk, string? einsatzadresse, string? rueckrufwunsch,
+        Dringlichkeit dringlichkeit, Kanal kanal, string zusammenfassung, string? gespraechsverlauf,
         DateTimeOffset? verlaufGeloeschtAm, AuftragStatus status, DateTimeOffset erstelltAm,
         DateTimeOffset? freigegebenAm, DateTimeOffset? erledigtAm,
-        DateTimeOffset? crmUebertragenAm, string crmFehler,
-        DateTimeOffset? emailGesendetAm, string emailFehler,
-        DateTimeOffset? notfallmailGesendetAm, string notfallmailFingerabdruck,
-        Guid gespraechId, int reihenfolge, string aufgabe, bool? unvollstaendig,
+        DateTimeOffset? crmUebertragenAm, string? crmFehler,
+        DateTimeOffset? emailGesendetAm, string? emailFehler,
+        DateTimeOffset? notfallmailGesendetAm, string? notfallmailFingerabdruck,
+        Guid gespraechId, int reihenfolge, string? aufgabe, bool? unvollstaendig,
         IReadOnlyList<VorgangFeld> felder) =>
         new()
         {

@@ -23,15 +23,15 @@ public class Gespraech
     /// Kontaktdaten des Anrufers.
     /// </summary>
     public required string KontaktName { get; set; }
-    public string KontaktTelefon { get; set; }
-    public string KontaktEmail { get; set; }
-    public string KontaktAdresse { get; set; }
+    public string? KontaktTelefon { get; set; }
+    public string? KontaktEmail { get; set; }
+    public string? KontaktAdresse { get; set; }
 
     /// <summary>Id des Kontakts im CRM.</summary>
-    public string KontaktCrmId { get; set; }
+    public string? KontaktCrmId { get; set; }
 
     /// <summary>Freitext-Gesprächsverlauf inkl. Zeitstempel und Sprecherangabe.</summary>
-    public string Verlauf { get; set; }
+    public string? Verlauf { get; set; }
 
     /// <summary>Stempel des manuellen Löschvorgangs; bleibt bestehen.</summary>
     public DateTimeOffset? VerlaufGeloeschtAm { get; private set; }

@@ -9,10 +9,10 @@ public class Kunde
     /// <summary>Stabile Id (ADR-0012).</summary>
     public Guid Id { get; init; } = Guid.NewGuid();
     public required string Name { get; set; }
-    public string Telefonnummer { get; set; }
-    public string Email { get; set; }
-    public string Adresse { get; set; }
+    public string? Telefonnummer { get; set; }
+    public string? Email { get; set; }
+    public string? Adresse { get; set; }
 
     /// <summary>Id im CRM.</summary>
-    public string CrmId { get; set; }
+    public string? CrmId { get; set; }
 }

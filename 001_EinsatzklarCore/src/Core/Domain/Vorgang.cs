@@ -20,15 +20,15 @@ public class Vorgang
     /// Materialarten des CRM: „SERVICE" (Wartung), „REPAIR"
     /// (Reparatur), „PROJECT" (neues Projekt) oder „UNKLAR" (ADR-0007).
     /// </summary>
-    public string Aufgabe { get; set; }
+    public string? Aufgabe { get; set; }
 
     /// <summary>
     /// Anliegen des Anrufers, ein Kernfeld neben Gewerk · Einsatzadresse · Rueckrufwunsch.
     /// </summary>
     public required string Anliegen { get; set; }
-    public string Gewerk { get; set; }
-    public string Einsatzadresse { get; set; }
-    public string Rueckrufwunsch { get; set; }
+    public string? Gewerk { get; set; }
+    public string? Einsatzadresse { get; set; }
+    public string? Rueckrufwunsch { get; set; }
     public Dringlichkeit Dringlichkeit { get; set; }
 
     // ── Statusmaschine (Kapitel 15) ─────────────────────────────────────────
@@ -36,15 +36,15 @@ public class Vorgang
     public DateTimeOffset? FreigegebenAm { get; set; }
     public DateTimeOffset? ErledigtAm { get; set; }
     public DateTimeOffset? CrmUebertragenAm { get; set; }
-    public string CrmFehler { get; set; }
+    public string? CrmFehler { get; set; }
     public DateTimeOffset? EmailGesendetAm { get; set; }
-    public string EmailFehler { get; set; }
+    public string? EmailFehler { get; set; }
 
     /// <summary>Wann die Notfallmail gesendet wurde — bleibt nach Freigabe/Erledigung gefüllt.</summary>
     public DateTimeOffset? NotfallmailGesendetAm { get; set; }
 
     /// <summary>Fingerabdruck des zuletzt gemeldeten Stands — gegen Doppelmeldungen bei unverändertem Stand.</summary>
-    public string NotfallmailFingerabdruck { get; set; }
+    public string? NotfallmailFingerabdruck { get; set; }
 
     /// <summary>Ob die Angaben unvollständig sind; <c>null</c>, wenn keine Einschätzung vorliegt.</summary>
     public bool? Unvollstaendig { get; set; }

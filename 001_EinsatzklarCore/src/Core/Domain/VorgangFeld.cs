@@ -12,6 +12,6 @@ public sealed class VorgangFeld
     public required string Schluessel { get; init; }
     public required string Bezeichnung { get; set; }
     public FeldTyp Typ { get; set; }
-    public string Wert { get; set; }
+    public string? Wert { get; set; }
     public int Reihenfolge { get; set; }
 }

@@ -141,7 +141,7 @@ public sealed class AuftragsVerwaltung
     public async Task EmailSendenAsync(Auftrag auftrag, CancellationToken cancellationToken = default)
     {
         TestSperre(auftrag);
-        if (auftrag.Status == AuftragStatus.ZurPruefung)
+        if (auftrag.Status == AuftragStatus.ZuPruefen)
             throw new InvalidOperationException("Nur freigegebene Vorgänge dürfen per E-Mail raus.");
         if (!MitEmail(await WeiterverarbeitungAsync(auftrag, cancellationToken)))
             throw new InvalidOperationException("Für die Aufgabe dieses Vorgangs ist keine E-Mail vorgesehen.");
@@ -189,7 +189,7 @@ public sealed class AuftragsVerwaltung
     public async Task UebertragenAsync(Auftrag auftrag, CancellationToken cancellationToken = default)
     {
         TestSperre(auftrag);
-        if (auftrag.Status == AuftragStatus.ZurPruefung)
+        if (auftrag.Status == AuftragStatus.ZuPruefen)
             throw new InvalidOperationException("Nur freigegebene Vorgänge dürfen ins CRM.");
         if (!MitCrm(await WeiterverarbeitungAsync(auftrag, cancellationToken)))
             throw new InvalidOperationException("Für die Aufgabe dieses Vorgangs ist keine CRM-Übertragung vorgesehen.");

@@ -376,7 +376,7 @@ public sealed partial class SprachGespraech
         }
         else
         {
-            stand = _wiederaufnahmeVerbraucht ? Sicherheitsstand.WiederaufnahmeVerbraucht : Sicherheitsstand.Unvollstaendig;
+            stand = _wiederaufnahmeVerbraucht ? Sicherheitsstand.WiederaufnahmeVerbraucht : Sicherheitsstand.Unbestaetigt;
         }
         _dialog.SicherheitsstandMelden(stand, offen);
     }

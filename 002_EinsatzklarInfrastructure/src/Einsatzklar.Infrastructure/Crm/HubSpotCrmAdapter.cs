@@ -166,8 +166,8 @@ public sealed class HubSpotCrmAdapter : ICrmAdapter, IDisposable
 
     private static string KanalText(Kanal kanal) => kanal switch
     {
-        Kanal.Anruf => "Anruf",
-        Kanal.Chat  => "Test-Chat",
+        Kanal.Telefon => "Anruf",
+        Kanal.TestChat  => "Test-Chat",
         Kanal.Sms   => "SMS",
         Kanal.WhatsApp => "WhatsApp",
         _           => kanal.ToString(),

@@ -122,12 +122,12 @@ public sealed class TwilioTelefonie : ITelephony, IHostedService, IStromSteuerun
 
         if (_testschutz != null)
         {
-            _server.MapPost(AnrufPfad, TestAnrufWebhookAsync);
+            _server.MapPost(AnrufPfad, (Delegate)TestAnrufWebhookAsync);
             _server.Map(MedienPfad, TestMedienStromAsync);
         }
         else
         {
-            _server.MapPost(AnrufPfad, AnrufWebhookAsync);
+            _server.MapPost(AnrufPfad, (Delegate)AnrufWebhookAsync);
             _server.Map(MedienPfad, MedienStromAsync);
         }
         _server.MapGet(StatusPfad, () => Results.Text(StatusAntwort));

@@ -1,5 +1,3 @@
-using Einsatzklar.Core.Einsatz;
-
 namespace Einsatzklar.Infrastructure.Telefonie;
 
 /// <summary>

@@ -43,7 +43,7 @@ internal sealed class AnthropicSitzung : ILlmSitzung
 
         // Weil unser Eingabeschema in Core als JsonElement vorliegt, wird hier das SDK-Werkzeugobjekt
         // von Hand zusammengebaut.
-        _tools = werkzeuge.Select(w => ToolUnion.ToTool(new Tool
+        _tools = werkzeuge.Select(w => new ToolUnion(new Tool
         {
             Name = w.Name,
             Description = w.Beschreibung,
@@ -129,7 +129,7 @@ internal sealed class AnthropicSitzung : ILlmSitzung
         {
             _logger.LogWarning("Claude hat die Anfrage abgelehnt (Kategorie {Kategorie})",
                 antwort.StopDetails?.Category);
-            return new LlmAntwort("", [], Ablehnung: true, verbrauch);
+            return new LlmAntwort("", [], Abgelehnt: true, verbrauch);
         }
         if (antwort.StopReason == "max_tokens")
         {
@@ -174,9 +174,9 @@ internal sealed class AnthropicSitzung : ILlmSitzung
         return new LlmAntwort(
             text.ToString(),
             werkzeugAufrufe,
-            Ablehnung: false,
+            Abgelehnt: false,
             verbrauch,
-            AmTokenLimit: antwort.StopReason == "max_tokens");
+            Abgeschnitten: antwort.StopReason == "max_tokens");
     }
 
     public async Task VorwaermenAsync(CancellationToken cancellationToken = default)
@@ -290,7 +290,7 @@ internal sealed class AnthropicSitzung : ILlmSitzung
         "low" => Effort.Low,
         "medium" => Effort.Medium,
         "high" => Effort.High,
-        "xhigh" => Effort.XHigh,
+        "xhigh" => Effort.Xhigh,
         "max" => Effort.Max,
         _ => throw new InvalidOperationException($"Unbekannter Effort-Wert \"{wert}\" in Anthropic:Effort.")
     };
