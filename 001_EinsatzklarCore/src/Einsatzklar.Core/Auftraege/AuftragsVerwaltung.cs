@@ -55,12 +55,32 @@ public sealed class AuftragsVerwaltung
 
     /// <summary>
     /// Aus einem Anruf entstanden. Noch keine Übertragung, noch keine Mail –
-    /// erst beim Freigeben, damit das Büro vorher korrigieren kann.
+    /// erst beim Freigeben, damit das Büro vorher korrigieren kann. Ausnahme:
+    /// Mit <see cref="AuftragsEinstellungen.NotfallmailSofort"/> geht ein Notfall
+    /// gleich als ungeprüfte Notfall-E-Mail raus; ein Fehlschlag wird am Auftrag vermerkt.
     /// </summary>
     public async Task AblegenAsync(Auftrag auftrag, CancellationToken cancellationToken = default)
     {
         await _ablage.SpeichernAsync(auftrag, cancellationToken);
         _logger.LogInformation("Auftrag abgelegt ({Kanal}, {Dringlichkeit})", auftrag.Kanal, auftrag.Dringlichkeit);
+        Geaendert?.Invoke();
+
+        if (!_einstellungen.NotfallmailSofort || auftrag.Dringlichkeit != Dringlichkeit.Notfall || auftrag.IstTest
+            || _email is not { IstKonfiguriert: true } versand || !MitEmail(await WeiterverarbeitungAsync(auftrag, cancellationToken)))
+            return;
+        try
+        {
+            await versand.SendenAsync(AuftragsMail.NotfallUngeprueft(auftrag), cancellationToken);
+            auftrag.NotfallmailGesendet(_zeit.GetLocalNow(), AuftragsMail.Fingerabdruck(auftrag));
+            _logger.LogInformation("Notfall-E-Mail (ungeprüft) gesendet");
+        }
+        catch (Exception fehler) when (fehler is not OperationCanceledException)
+        {
+            _logger.LogWarning("Notfall-E-Mail fehlgeschlagen ({Fehlertyp})", fehler.GetType().Name);
+            auftrag.EmailFehlgeschlagen(fehler.Message);
+        }
+
+        await _ablage.SpeichernAsync(auftrag, cancellationToken);
         Geaendert?.Invoke();
     }
 
