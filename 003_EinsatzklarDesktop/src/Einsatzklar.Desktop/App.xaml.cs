@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Diagnostics.CodeAnalysis;
+using System.IO;
 using System.Windows;
 using Einsatzklar.Core.Dialog;
 using Einsatzklar.Core.Domain;
@@ -10,7 +11,6 @@ using Einsatzklar.Infrastructure;
 using Einsatzklar.Infrastructure.Daten;
 using Einsatzklar.Infrastructure.Programm;
 using Einsatzklar.Infrastructure.Sicherheit;
-using Einsatzklar.Infrastructure.WebApi;
 using Microsoft.AspNetCore.Components.WebView;
 using Microsoft.AspNetCore.Components.WebView.Wpf;
 using Microsoft.Extensions.Configuration;
@@ -249,7 +249,7 @@ public partial class App : System.Windows.Application
         builder.Services.AddSerilog();
         builder.Services.AddWpfBlazorWebView();
         builder.Services.AddEinsatzklarInfrastructure(builder.Configuration,
-            _abnahme is null ? new Betriebsmodus(Betriebsart.Standard)
+            _abnahme is null ? new Betriebsmodus(Betriebsart.Normal)
                 : _integrationstest is not null ? new Betriebsmodus(Betriebsart.Integrationstest, _abnahme, _integrationstest)
                 : new Betriebsmodus(Betriebsart.Abnahme, _abnahme));
         builder.Services.AddSingleton(BetriebAus(builder.Configuration));
@@ -513,7 +513,7 @@ public partial class App : System.Windows.Application
         return new AnnahmeEinstellungen
         {
             Annahmeart = Enum.TryParse<Annahmeart>(abschnitt["Annahmeart"], out var annahmeart)
-                && Enum.IsDefined(annahmeart) ? annahmeart : Annahmeart.Automatisch,
+                && Enum.IsDefined(annahmeart) ? annahmeart : Annahmeart.ImmerAktiv,
             AssistentAktiv = !bool.TryParse(abschnitt["AssistentAktiv"], out var aktiv) || aktiv
         };
     }

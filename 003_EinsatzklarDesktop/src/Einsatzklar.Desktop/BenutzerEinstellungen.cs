@@ -26,4 +26,8 @@ public static class BenutzerEinstellungen
     /// <summary>Schreibt mehrere Werte auf einmal.</summary>
     public static void Speichern(IEnumerable<(string Abschnitt, string Schluessel, string Wert)> werte) =>
         Datei.Speichern(werte);
+
+    /// <summary>Schreibt mehrere einzeln übergebene Werte auf einmal.</summary>
+    public static void Speichern(params (string Abschnitt, string Schluessel, string Wert)[] werte) =>
+        Datei.Speichern(werte);
 }

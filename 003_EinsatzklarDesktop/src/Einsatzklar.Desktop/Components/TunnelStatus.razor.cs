@@ -15,8 +15,8 @@ public class TunnelStatus : ComponentBase, IDisposable
 
     private bool pruefen;
 
-    private string Klasse => Tunnel.Zustand == TunnelZustand.Abgeschaltet ||
-        Tunnel.Zustand is TunnelZustand.Verbunden or TunnelZustand.Inserviert &&
+    private string Klasse => Tunnel.Zustand == TunnelZustand.Gesperrt ||
+        Tunnel.Zustand is TunnelZustand.Verbunden or TunnelZustand.ExternVerbunden &&
         Tunnel.Erreichbar != false ? "info" : "fehler";
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
@@ -44,7 +44,7 @@ public class TunnelStatus : ComponentBase, IDisposable
         builder.OpenElement(14, "em");
         builder.AddContent(15, "Anrufe nimmt Einsatzklar nur an, solange dieser PC eingeschaltet ist, Einsatzklar gestartet und geöffnet bleibt und eine Internetverbindung besteht.");
         builder.CloseElement();
-        if (Tunnel.Zustand != TunnelZustand.Abgeschaltet)
+        if (Tunnel.Zustand != TunnelZustand.Gesperrt)
         {
             builder.OpenElement(16, "div");
             builder.AddAttribute(17, "class", "aktionen");
@@ -84,16 +84,16 @@ public class TunnelStatus : ComponentBase, IDisposable
 
     private static string Text(TunnelZustand z) => z switch
     {
-        TunnelZustand.Abgeschaltet => "gesperrt",
-        TunnelZustand.NichtKonfiguriert => "nicht eingerichtet",
-        TunnelZustand.WartAufZugaenge => "wartet auf die Telefonie-Zugänge",
-        TunnelZustand.CliFehlt => "Programm fehlt",
-        TunnelZustand.SubdomainUngueltig => "Name ungültig",
+        TunnelZustand.Gesperrt => "gesperrt",
+        TunnelZustand.NichtEingerichtet => "nicht eingerichtet",
+        TunnelZustand.TelefonieUnvollstaendig => "wartet auf die Telefonie-Zugänge",
+        TunnelZustand.ProgrammFehlt => "Programm fehlt",
+        TunnelZustand.Ungueltig => "Name ungültig",
         TunnelZustand.Verbindet => "wird verbunden",
         TunnelZustand.Verbunden => "verbunden",
-        TunnelZustand.Inserviert => "verbunden (extern verwaltet)",
-        TunnelZustand.Abgelehnt => "Anmeldung abgelehnt oder abgelaufen",
-        TunnelZustand.Unterbrochen => "unterbrochen",
+        TunnelZustand.ExternVerbunden => "verbunden (extern verwaltet)",
+        TunnelZustand.NichtAngemeldet => "Anmeldung abgelehnt oder abgelaufen",
+        TunnelZustand.Getrennt => "unterbrochen",
         _ => "beendet",
     };
 

@@ -38,7 +38,7 @@ public class Auftraege : ComponentBase, IDisposable
     private IReadOnlyList<Auftrag> alle = Array.Empty<Auftrag>();
     private Auftrag? auswahl;
     private Ansicht filter = Filter[0];
-    private Weiterverarbeitung weiter = Weiterverarbeitung.Beides;
+    private Weiterverarbeitung weiter = Weiterverarbeitung.EmailUndCrm;
     private bool beschaeftigt;
     private bool loeschenBestaetigen;
     private string? fehler;
@@ -55,8 +55,8 @@ public class Auftraege : ComponentBase, IDisposable
     private static string WeiterText(Weiterverarbeitung w) => w switch
     {
         Weiterverarbeitung.NurSpeichern => "nur speichern (keine E-Mail, kein CRM)",
-        Weiterverarbeitung.NurMail => "nur E-Mail",
-        Weiterverarbeitung.NurCrm => "nur CRM",
+        Weiterverarbeitung.Email => "nur E-Mail",
+        Weiterverarbeitung.Crm => "nur CRM",
         _ => "E-Mail und CRM"
     };
 
@@ -649,7 +649,7 @@ public class Auftraege : ComponentBase, IDisposable
 
     private static string KanalText(Kanal kanal) => kanal switch
     {
-        Kanal.Anruf => "Anruf",
+        Kanal.Telefon => "Anruf",
         Kanal.TestChat => "Test-Chat",
         Kanal.Sms => "SMS",
         Kanal.WhatsApp => "WhatsApp",

@@ -248,9 +248,9 @@ public class BranchenSeite : ComponentBase
         builder.AddAttribute(122, Bereich);
         WeiterverarbeitungOption(builder, 123, Weiterverarbeitung.EmailUndCrm, "E-Mail und CRM (Standard)");
         builder.AddMarkupContent(127, "\n                    ");
-        WeiterverarbeitungOption(builder, 128, Weiterverarbeitung.NurEmail, "nur E-Mail");
+        WeiterverarbeitungOption(builder, 128, Weiterverarbeitung.Email, "nur E-Mail");
         builder.AddMarkupContent(132, "\n                    ");
-        WeiterverarbeitungOption(builder, 133, Weiterverarbeitung.NurCrm, "nur CRM");
+        WeiterverarbeitungOption(builder, 133, Weiterverarbeitung.Crm, "nur CRM");
         builder.AddMarkupContent(137, "\n                    ");
         WeiterverarbeitungOption(builder, 138, Weiterverarbeitung.NurSpeichern, "nur speichern (keine E-Mail, kein CRM)");
         builder.CloseElement();
@@ -782,7 +782,7 @@ public class BranchenSeite : ComponentBase
     private static string Typname(FeldTyp typ) => typ switch
     {
         FeldTyp.Text => "Text",
-        FeldTyp.Telefon => "Telefonnummer",
+        FeldTyp.Telefonnummer => "Telefonnummer",
         FeldTyp.Email => "E-Mail",
         FeldTyp.Adresse => "Adresse",
         FeldTyp.Datum => "Datum/Terminwunsch",

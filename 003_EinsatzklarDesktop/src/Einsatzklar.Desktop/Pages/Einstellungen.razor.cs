@@ -204,15 +204,15 @@ public class Einstellungen : ComponentBase
             {
                 Option(Gespraechsstil.NeutralProfessionell.ToString(), "neutral-professionell (Standard)", gestaltung.Stil == Gespraechsstil.NeutralProfessionell),
                 Option(Gespraechsstil.FreundlichLocker.ToString(), "freundlich-locker", gestaltung.Stil == Gespraechsstil.FreundlichLocker),
-                Option(Gespraechsstil.Foermlich.ToString(), "besonders förmlich", gestaltung.Stil == Gespraechsstil.Foermlich)
+                Option(Gespraechsstil.BesondersFoermlich.ToString(), "besonders förmlich", gestaltung.Stil == Gespraechsstil.BesondersFoermlich)
             });
 
         Auswahl(builder, 113, "Antwortlänge ",
             (g, w) => g with { Antwortlaenge = Gespraechsgestaltung.Wert(w, g.Antwortlaenge) },
             new[]
             {
-                Option(Antwortlaenge.Kurz.ToString(), "kurz und direkt (Standard)", gestaltung.Antwortlaenge == Antwortlaenge.Kurz),
-                Option(Antwortlaenge.Ausfuehrlich.ToString(), "etwas ausführlicher", gestaltung.Antwortlaenge == Antwortlaenge.Ausfuehrlich)
+                Option(Antwortlaenge.KurzUndDirekt.ToString(), "kurz und direkt (Standard)", gestaltung.Antwortlaenge == Antwortlaenge.KurzUndDirekt),
+                Option(Antwortlaenge.EtwasAusfuehrlicher.ToString(), "etwas ausführlicher", gestaltung.Antwortlaenge == Antwortlaenge.EtwasAusfuehrlicher)
             });
 
         Auswahl(builder, 123, "Anrede ",
@@ -600,15 +600,15 @@ public class Einstellungen : ComponentBase
         }
 
         eingaben = Infrastructure.Sicherheit.GeschuetzteZugaenge.Bekannte.ToDictionary(
-            b => b.Schluessel,
-            b => b.Geheim ? "" : Konfiguration[b.Schluessel] ?? "");
+            b => b.Key,
+            b => b.Geheim ? "" : Konfiguration[b.Key] ?? "");
     }
 
     private void ZugaengeSpeichern()
     {
         var aenderungen = Infrastructure.Sicherheit.GeschuetzteZugaenge.Bekannte
-            .Where(b => !b.Geheim || !string.IsNullOrWhiteSpace(eingaben[b.Schluessel]))
-            .Select(b => new KeyValuePair<string, string>(b.Schluessel, eingaben[b.Schluessel]))
+            .Where(b => !b.Geheim || !string.IsNullOrWhiteSpace(eingaben[b.Key]))
+            .Select(b => new KeyValuePair<string, string>(b.Key, eingaben[b.Key]))
             .ToList();
         Uebernehmen(aenderungen);
     }

@@ -112,8 +112,8 @@ public class WeiterverarbeitungSeite : ComponentBase
     private static string Text(Weiterverarbeitung w) => w switch
     {
         Weiterverarbeitung.NurSpeichern => "nur speichern (keine E-Mail, kein CRM)",
-        Weiterverarbeitung.NurEmail => "nur E-Mail",
-        Weiterverarbeitung.NurCrm => "nur CRM",
+        Weiterverarbeitung.Email => "nur E-Mail",
+        Weiterverarbeitung.Crm => "nur CRM",
         _ => "E-Mail und CRM",
     };
 }

@@ -180,7 +180,7 @@ public class Anrufe : ComponentBase, IDisposable
             builder.OpenComponent<GespraechsVerlauf>(85);
             builder.AddComponentParameter(86, "Dialog", aktuell.Gespraech.Dialog);
             builder.AddComponentParameter(87, "Zwischentext", aktuell.Gespraech.Zwischentext);
-            builder.AddComponentParameter(88, "Wartet", aktuell.Gespraech.Zustand == Core.Sprache.SprachZustand.Nachdenken);
+            builder.AddComponentParameter(88, "Wartet", aktuell.Gespraech.Zustand == Core.Sprache.SprachZustand.Denkt);
             builder.CloseComponent();
             builder.CloseElement();
             builder.AddMarkupContent(89, "\r\n        ");
@@ -255,7 +255,7 @@ public class Anrufe : ComponentBase, IDisposable
         {
             // Neuester Anruf bekommt das ganze Fenster, solange er läuft.
             var neuester = Verwaltung.Anrufe.FirstOrDefault();
-            if (neuester is { Status: AnrufStatus.Aktiv })
+            if (neuester is { Status: AnrufStatus.Laeuft })
                 aktuell = neuester;
             StateHasChanged();
         });
@@ -282,12 +282,12 @@ public class Anrufe : ComponentBase, IDisposable
 
     private static string StatusText(AnrufEintrag anruf) => anruf.Status switch
     {
-        AnrufStatus.Aktiv => anruf.Gespraech.Zustand switch
+        AnrufStatus.Laeuft => anruf.Gespraech.Zustand switch
         {
-            Core.Sprache.SprachZustand.Zuhoeren => "Hört zu",
-            Core.Sprache.SprachZustand.Satzende => "Wartet auf Satzende",
-            Core.Sprache.SprachZustand.Nachdenken => "Denkt nach",
-            Core.Sprache.SprachZustand.Sprechen => "Spricht",
+            Core.Sprache.SprachZustand.HoertZu => "Hört zu",
+            Core.Sprache.SprachZustand.WartetAufSatzende => "Wartet auf Satzende",
+            Core.Sprache.SprachZustand.Denkt => "Denkt nach",
+            Core.Sprache.SprachZustand.Spricht => "Spricht",
             _ => "Verbunden",
         },
         AnrufStatus.Weitergeleitet => "Weitergeleitet",
@@ -296,7 +296,7 @@ public class Anrufe : ComponentBase, IDisposable
     };
 
     private static string StatusKlasse(AnrufEintrag anruf)
-        => anruf.Status == AnrufStatus.Aktiv ? anruf.Gespraech.Zustand.ToString().ToLowerInvariant() : "beendet";
+        => anruf.Status == AnrufStatus.Laeuft ? anruf.Gespraech.Zustand.ToString().ToLowerInvariant() : "beendet";
 
     public void Dispose() => Verwaltung.Geaendert -= Aktualisieren;
 }

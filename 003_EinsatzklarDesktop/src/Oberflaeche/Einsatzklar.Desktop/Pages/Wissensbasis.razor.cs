@@ -66,7 +66,7 @@ public class Wissensbasis : ComponentBase
                 builder.AddAttribute(9, "class", "formular eintrag");
 
                 builder.OpenElement(10, "label");
-                builder.AddContent(11, art == WissensArt.FrageUndAntwort ? "Frage" : "Titel");
+                builder.AddContent(11, art == WissensArt.Frage ? "Frage" : "Titel");
                 builder.AddMarkupContent(12, "\r\n                    ");
                 builder.OpenElement(13, "input");
                 builder.AddAttribute(14, "maxlength", 200);
@@ -78,7 +78,7 @@ public class Wissensbasis : ComponentBase
                 builder.AddMarkupContent(17, "\r\n                ");
 
                 builder.OpenElement(18, "label");
-                builder.AddContent(19, art == WissensArt.FrageUndAntwort ? "Antwort" : "Beschreibung");
+                builder.AddContent(19, art == WissensArt.Frage ? "Antwort" : "Beschreibung");
                 builder.AddMarkupContent(20, "\r\n                    ");
                 builder.OpenElement(21, "textarea");
                 builder.AddAttribute(22, "rows", "3");
@@ -158,7 +158,7 @@ public class Wissensbasis : ComponentBase
     {
         WissensArt.Leistung => "Leistungen",
         WissensArt.Zustaendigkeit => "Zuständigkeiten",
-        WissensArt.FrageUndAntwort => "Häufige Fragen",
+        WissensArt.Frage => "Häufige Fragen",
         _ => "Sonstige Informationen",
     };
 
@@ -166,7 +166,7 @@ public class Wissensbasis : ComponentBase
     {
         WissensArt.Leistung => "Leistung hinzufügen",
         WissensArt.Zustaendigkeit => "Zuständigkeit hinzufügen",
-        WissensArt.FrageUndAntwort => "Frage hinzufügen",
+        WissensArt.Frage => "Frage hinzufügen",
         _ => "Information hinzufügen",
     };
 
