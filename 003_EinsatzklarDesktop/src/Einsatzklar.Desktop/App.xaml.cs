@@ -249,7 +249,7 @@ public partial class App : System.Windows.Application
         builder.Services.AddSerilog();
         builder.Services.AddWpfBlazorWebView();
         builder.Services.AddEinsatzklarInfrastructure(builder.Configuration,
-            _abnahme is null ? new Betriebsmodus(Betriebsart.Standard)
+            _abnahme is null ? new Betriebsmodus(Betriebsart.Normal)
                 : _integrationstest is not null ? new Betriebsmodus(Betriebsart.Integrationstest, _abnahme, _integrationstest)
                 : new Betriebsmodus(Betriebsart.Abnahme, _abnahme));
         builder.Services.AddSingleton(BetriebAus(builder.Configuration));
