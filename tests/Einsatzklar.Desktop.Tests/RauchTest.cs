@@ -1,9 +1,0 @@
-using Einsatzklar.Desktop.Components;
-
-namespace Einsatzklar.Desktop.Tests;
-
-public class RauchTest : BunitContext
-{
-    [Fact]
-    public void Laeuft() => Assert.NotNull(typeof(GespraechsVerlauf));
-}
