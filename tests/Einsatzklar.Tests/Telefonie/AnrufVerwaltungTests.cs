@@ -4,6 +4,7 @@ using Einsatzklar.Core.Domain;
 using Einsatzklar.Core.Telefonie;
 using Einsatzklar.Core.Wissen;
 using Einsatzklar.Infrastructure.Programm;
+using Einsatzklar.Tests.Kern;
 
 namespace Einsatzklar.Tests.Telefonie;
 
@@ -15,7 +16,7 @@ public sealed class AnrufVerwaltungTests
     private static readonly FesteZeit Mittwochvormittag = new(new DateTimeOffset(2026, 12, 9, 9, 0, 0, TimeSpan.Zero));
 
     private readonly TelefonieAttrappe _telefonie = new();
-    private readonly AblageImSpeicher _ablage = new();
+    private readonly SpeicherAblage _ablage = new();
 
     private AnrufVerwaltung Verwaltung(AnnahmeEinstellungen annahme)
     {

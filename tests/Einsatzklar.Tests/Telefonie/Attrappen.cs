@@ -122,23 +122,6 @@ internal sealed class LlmAttrappe : ILlmClient, ILlmSitzung
     public Task VorwaermenAsync(CancellationToken cancellationToken = default) => Task.CompletedTask;
 }
 
-/// <summary>Auftragsablage im Speicher.</summary>
-internal sealed class AblageImSpeicher : IAuftragRepository
-{
-    private readonly Dictionary<Guid, Auftrag> _auftraege = [];
-
-    public Task<Auftrag> LadenAsync(Guid id, CancellationToken cancellationToken = default) { lock (_auftraege) return Task.FromResult(_auftraege[id]); }
-
-    public Task<IReadOnlyList<Auftrag>> ListeAsync(AuftragStatus? status = null, CancellationToken cancellationToken = default)
-    {
-        lock (_auftraege) return Task.FromResult<IReadOnlyList<Auftrag>>(_auftraege.Values.Where(a => status is null || a.Status == status).ToList());
-    }
-
-    public Task SpeichernAsync(Auftrag auftrag, CancellationToken cancellationToken = default) { lock (_auftraege) _auftraege[auftrag.Id] = auftrag; return Task.CompletedTask; }
-
-    public Task LoeschenAsync(Guid id, CancellationToken cancellationToken = default) { lock (_auftraege) _auftraege.Remove(id); return Task.CompletedTask; }
-}
-
 internal sealed class WissensAblageAttrappe(Betriebswissen wissen) : IWissensAblage
 {
     public Task<Betriebswissen> LadenAsync(CancellationToken cancellationToken = default) => Task.FromResult(wissen);

@@ -6,6 +6,7 @@ using Einsatzklar.Infrastructure.Email;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
 using netDumbster.smtp;
+using Einsatzklar.Tests.Kern;
 
 namespace Einsatzklar.Tests.Telefonie;
 
@@ -38,7 +39,7 @@ public sealed class FreigabeTests
         var auftrag = new Auftrag { Kunde = Anrufer(), Anliegen = "Heizung kalt", Kanal = Kanal.Telefon };
         using var zeit = new CancellationTokenSource(TimeSpan.FromSeconds(8));
 
-        await new AuftragsVerwaltung(new AblageImSpeicher(), crm, mail).FreigebenAsync(auftrag, zeit.Token);
+        await new AuftragsVerwaltung(new SpeicherAblage(), crm, mail).FreigebenAsync(auftrag, zeit.Token);
 
         Assert.Equal((null, null, "501"), (auftrag.CrmFehler, auftrag.EmailFehler, auftrag.Kunde.CrmId));
         Assert.Equal([Suche, "/crm/v3/objects/contacts", "/crm/v3/objects/notes"], hubspot.Anfragen.Select(a => a.Pfad));

@@ -51,8 +51,7 @@ public sealed class IntegrationstestZustand
             }
 
             var zeilen = File.ReadAllText(datei).Split('\n', StringSplitOptions.RemoveEmptyEntries);
-            if (zeilen.Length > 0 && zeilen.All(z => long.TryParse(z, NumberStyles.None, CultureInfo.InvariantCulture, out var t)
-                    && t <= DateTimeOffset.MaxValue.UtcTicks))
+            if (zeilen.Length > 0 && zeilen.All(z => long.TryParse(z, NumberStyles.None, CultureInfo.InvariantCulture, out _)))
             {
                 var beginn = new DateTimeOffset(long.Parse(zeilen[0], CultureInfo.InvariantCulture), TimeSpan.Zero);
                 return new IntegrationstestZustand(datei, beginn + Sitzungsdauer, zeilen.Length - 1);
