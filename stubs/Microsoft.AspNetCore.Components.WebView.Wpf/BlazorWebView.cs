@@ -1,5 +1,5 @@
-// Stand-in, not Microsoft's control: the real Microsoft.AspNetCore.Components.WebView.Wpf is served by no
-// registry here. This control does not render; it only lets MainWindow.xaml and App.xaml.cs compile and start.
+// Platzhalter, nicht Microsofts Steuerelement: das echte Microsoft.AspNetCore.Components.WebView.Wpf liefert
+// hier keine Registry. Es zeichnet nichts; MainWindow.xaml und App.xaml.cs lassen sich damit bauen und starten.
 using System.Collections.ObjectModel;
 using System.Windows;
 using System.Windows.Controls;
@@ -9,10 +9,10 @@ using System.Windows.Markup;
 
 namespace Microsoft.AspNetCore.Components.WebView.Wpf;
 
-/// <summary>Stand-in for the WPF control that hosts Blazor in WebView2; shows nothing.</summary>
+/// <summary>Platzhalter für das WPF-Steuerelement, das Blazor in WebView2 zeigt; zeigt nichts.</summary>
 public class BlazorWebView : Control
 {
-    /// <summary>The service provider, set in XAML through a DynamicResource.</summary>
+    /// <summary>Der Dienstanbieter, in XAML über eine DynamicResource gesetzt.</summary>
     public static readonly DependencyProperty ServicesProperty = DependencyProperty.Register(
         nameof(Services), typeof(IServiceProvider), typeof(BlazorWebView));
 
@@ -33,10 +33,10 @@ public class BlazorWebView : Control
     public EventHandler<UrlLoadingEventArgs>? UrlLoading { get; set; }
 }
 
-/// <summary>The root components of a <see cref="BlazorWebView"/>.</summary>
+/// <summary>Die Wurzelkomponenten eines <see cref="BlazorWebView"/>.</summary>
 public class RootComponentsCollection : ObservableCollection<RootComponent>;
 
-/// <summary>A root component: its type and the CSS selector it mounts at.</summary>
+/// <summary>Eine Wurzelkomponente: ihr Typ und der CSS-Selektor, an dem sie eingehängt wird.</summary>
 public class RootComponent
 {
     public string? Selector { get; set; }

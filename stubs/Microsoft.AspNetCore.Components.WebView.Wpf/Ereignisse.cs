@@ -1,5 +1,5 @@
-// Stand-in, not Microsoft's control: the real Microsoft.AspNetCore.Components.WebView.Wpf is served by no
-// registry here. These types only let App.xaml.cs compile; the stand-in control never raises them.
+// Platzhalter, nicht Microsofts Steuerelement: das echte Microsoft.AspNetCore.Components.WebView.Wpf liefert
+// hier keine Registry. Diese Typen lassen nur App.xaml.cs bauen; der Platzhalter löst sie nie aus.
 using Microsoft.AspNetCore.Components.WebView.Wpf;
 using Microsoft.Web.WebView2.Core;
 
@@ -29,7 +29,7 @@ namespace Microsoft.Extensions.DependencyInjection
 {
     public static class BlazorWebViewServiceCollectionExtensions
     {
-        /// <summary>Registers nothing in the stand-in; the real package adds the Blazor WebView services.</summary>
+        /// <summary>Registriert im Platzhalter nichts; das echte Paket fügt die Blazor-WebView-Dienste hinzu.</summary>
         public static IServiceCollection AddWpfBlazorWebView(this IServiceCollection services) => services;
     }
 }

@@ -146,7 +146,7 @@ public sealed class Connection
 {
     private Connection() { }
 
-    public static Connection FromSpeechSynthesizer(SpeechSynthesizer synthesizer) => new();
+    public static Connection FromSpeechSynthesizer(SpeechSynthesizer speechSynthesizer) => new();
 
-    public void Open(bool forceNewConnection) { }
+    public void Open(bool forContinuousRecognition) { }
 }

@@ -281,7 +281,7 @@ public sealed class AzureSpeechDienst : ISpeechToText, ITextToSpeech, IDisposabl
         sprachkonfiguration.SpeechSynthesisVoiceName = _optionen.Stimme;
         sprachkonfiguration.SetSpeechSynthesisOutputFormat(SpeechSynthesisOutputFormat.Raw16Khz16BitMonoPcm);
         var sprachausgabe = new SpeechSynthesizer(sprachkonfiguration, (AudioConfig?)null);
-        Connection.FromSpeechSynthesizer(sprachausgabe).Open(forceNewConnection: true);
+        Connection.FromSpeechSynthesizer(sprachausgabe).Open(true);
         return sprachausgabe;
     }
 
