@@ -157,6 +157,7 @@ public sealed class AblagenTests
         var jung = Erledigt(tage - 1);
         await ablage.SpeichernAsync(alt);
         await ablage.SpeichernAsync(jung);
+        var vorDerBereinigung = await ablage.LadenAsync(alt.Id);
 
         using var dienst = ActivatorUtilities.CreateInstance<VerlaeufeBereinigen>(dienste);
         await dienst.StartAsync(zeit.Token);
@@ -165,6 +166,9 @@ public sealed class AblagenTests
         await dienst.StopAsync(zeit.Token);
 
         Assert.NotNull((await ablage.LadenAsync(alt.Id)).VerlaufGeloeschtAm);
+        // Eine vor der Bereinigung geladene Fassung bringt den gelöschten Verlauf nicht zurück.
+        await ablage.SpeichernAsync(vorDerBereinigung!);
+        Assert.Null((await ablage.LadenAsync(alt.Id)).Gespraechsverlauf);
         Assert.Equal("Anrufer: Hallo", (await ablage.LadenAsync(jung.Id)).Gespraechsverlauf);
     }
 

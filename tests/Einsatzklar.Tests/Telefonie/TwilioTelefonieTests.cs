@@ -6,6 +6,7 @@ using System.Text.Json;
 using System.Xml.Linq;
 using Einsatzklar.Core.Abstractions;
 using Einsatzklar.Infrastructure.Telefonie;
+using Einsatzklar.Tests.Sprache;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
 
@@ -106,6 +107,51 @@ public sealed class TwilioTelefonieTests : IAsyncLifetime
         await SendenAsync(socket, new { @event = "stop" }, zeit.Token);
         await anruf.Beendet.WaitAsync(zeit.Token);
         Assert.False(await eingang.MoveNextAsync());
+    }
+
+    [Fact]
+    public async Task Verwerfen_waehrend_des_Sendens_leert_den_schon_gesendeten_Ton()
+    {
+        using var zeit = new CancellationTokenSource(TimeSpan.FromSeconds(8));
+        var gesendet = new List<string>();
+        var zweitesStueck = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        var weiter = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        var strom = new TwilioMedienStrom(async (text, _) =>
+        {
+            int anzahl;
+            lock (gesendet) { gesendet.Add(text); anzahl = gesendet.Count; }
+            if (anzahl == 2) { zweitesStueck.SetResult(); await weiter.Task; }
+        });
+        strom.Verarbeiten("""{"event":"start","start":{"streamSid":"MZ1","callSid":"CA1"}}""");
+
+        // 300 ms Ton in drei Stücken; verworfen, während das zweite Stück noch gesendet wird.
+        var abspielen = strom.AbspielenAsync(new byte[9600], zeit.Token);
+        await zweitesStueck.Task.WaitAsync(zeit.Token);
+        var verwerfen = strom.WiedergabeVerwerfenAsync();
+        weiter.SetResult();
+        await verwerfen.WaitAsync(zeit.Token);
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => abspielen);
+        Assert.Contains(gesendet, t => t.Contains("\"clear\""));
+    }
+
+    [Fact]
+    public void Quittungen_behalten_Quittung_und_Frist_auch_in_langen_Sitzungen()
+    {
+        var uhr = new HandUhr();
+        var quittungen = new TwilioQuittungen(uhr);
+        quittungen.MarkeAngemeldet("a1");
+        quittungen.MarkeEmpfangen("a1");
+        // Mehr Ereignisse, als der Verlauf fasst: die Quittung von a1 fällt aus dem Verlauf.
+        for (var i = 0; i < TwilioQuittungen.MaxEreignisse; i++) quittungen.MarkeEmpfangen(null);
+        uhr.Vorstellen(TimeSpan.FromSeconds(1));
+        Assert.True(quittungen.Belegt("a1"));
+
+        // Frist abgelaufen, ohne dass vor dem Sitzungsende jemand nachsah: ausgeblieben, nicht ausstehend.
+        quittungen.MarkeAngemeldet("a2", TimeSpan.FromSeconds(2));
+        uhr.Vorstellen(TimeSpan.FromSeconds(3));
+        quittungen.SitzungBeenden();
+        Assert.Equal(1, quittungen.Zusammenfassung.GetValueOrDefault(MarkeBeobachtung.Ausgeblieben));
     }
 
     private static Task SendenAsync(ClientWebSocket socket, object nachricht, CancellationToken ct)

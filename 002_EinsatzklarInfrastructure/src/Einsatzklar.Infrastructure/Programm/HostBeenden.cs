@@ -20,11 +20,17 @@ public static class HostBeenden
         var aufraeumen = Task.Run(async () =>
         {
             using var abbruch = new CancellationTokenSource(frist);
-            await host.StopAsync(abbruch.Token).ConfigureAwait(false);
-            if (host is IAsyncDisposable asyncRessource)
-                await asyncRessource.DisposeAsync().ConfigureAwait(false);
-            else
-                host.Dispose();
+            try
+            {
+                await host.StopAsync(abbruch.Token).ConfigureAwait(false);
+            }
+            finally
+            {
+                if (host is IAsyncDisposable asyncRessource)
+                    await asyncRessource.DisposeAsync().ConfigureAwait(false);
+                else
+                    host.Dispose();
+            }
         });
 
         try

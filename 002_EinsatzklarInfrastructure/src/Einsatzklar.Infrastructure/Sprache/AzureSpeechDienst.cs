@@ -112,11 +112,13 @@ public sealed class AzureSpeechDienst : ISpeechToText, ITextToSpeech, IDisposabl
         erkenner.SessionStopped += (_, _) => ergebnisse.Writer.TryComplete();
 
         await erkenner.StartContinuousRecognitionAsync();
+        // Endet auch, wenn der Aufrufer die Ergebnisse nicht mehr abruft.
+        using var einspeisungBeenden = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         var einspeisung = Task.Run(async () =>
         {
             try
             {
-                await foreach (var stueck in audio.WithCancellation(cancellationToken))
+                await foreach (var stueck in audio.WithCancellation(einspeisungBeenden.Token))
                 {
                     eingang.Write(stueck.ToArray());
                 }
@@ -145,6 +147,7 @@ public sealed class AzureSpeechDienst : ISpeechToText, ITextToSpeech, IDisposabl
         finally
         {
             await erkenner.StopContinuousRecognitionAsync();
+            einspeisungBeenden.Cancel();
             await einspeisung;
         }
     }
@@ -203,7 +206,7 @@ public sealed class AzureSpeechDienst : ISpeechToText, ITextToSpeech, IDisposabl
         try
         {
             _synthesizer ??= NeuerSynthesizer();
-            var ergebnis = await _synthesizer.SpeakSsmlAsync(Ssml(text)).WaitAsync(cancellationToken);
+            using var ergebnis = await _synthesizer.SpeakSsmlAsync(Ssml(text)).WaitAsync(cancellationToken);
             if (ergebnis.Reason == ResultReason.SynthesizingAudioCompleted)
             {
                 return ergebnis.AudioData; // 16 kHz/16 bit mono PCM

@@ -26,6 +26,7 @@ public sealed class TwilioQuittungen
     private readonly Dictionary<string, (long Angemeldet, MarkeBeobachtung Erfasst, long? Frist)> _marken = new(StringComparer.Ordinal);
     private readonly Queue<string> _markenReihenfolge = [];
     private readonly List<long> _clears = [];
+    private readonly Dictionary<string, long> _quittiert = new(StringComparer.Ordinal);
     private long _folge;
     private bool _beendet;
 
@@ -123,7 +124,9 @@ public sealed class TwilioQuittungen
 
         if (_marken.Count >= MaxMarken)
         {
-            _marken.Remove(_markenReihenfolge.Dequeue());
+            var aelteste = _markenReihenfolge.Dequeue();
+            _marken.Remove(aelteste);
+            _quittiert.Remove(aelteste);
         }
 
         var fristbis = frist is { } f ? jetzt + (long)(f.TotalSeconds * _zeit.TimestampFrequency) : (long?)null;
@@ -163,6 +166,7 @@ public sealed class TwilioQuittungen
         }
 
         _marken[marke] = (eintrag.Angemeldet, befund, eintrag.Frist);
+        _quittiert[marke] = jetzt;
         Erfassen(jetzt, QuittungsEreignisArt.MarkeQuittiert, marke, befund);
     }
 
@@ -209,7 +213,7 @@ public sealed class TwilioQuittungen
     }
 
     private long? LetzteQuittung(string marke) =>
-        _ereignisse.LastOrDefault(e => e.Art == QuittungsEreignisArt.MarkeQuittiert && e.Marke == marke)?.Zeitpunkt;
+        _quittiert.TryGetValue(marke, out var zeitpunkt) ? zeitpunkt : null;
 
     /// <summary>Markiert ausstehende Marken, deren Frist abgelaufen ist, als ausgeblieben.</summary>
     public void FristenPruefen(TimeSpan? frist = null)
@@ -251,6 +255,8 @@ public sealed class TwilioQuittungen
             return;
         }
 
+        // Abgelaufene Fristen zählen als ausgeblieben, auch wenn bis zum Ende niemand nachsah.
+        FristenPruefen(_zeit.GetTimestamp(), null);
         foreach (var (marke, eintrag) in _marken.ToList())
         {
             if (eintrag.Erfasst == MarkeBeobachtung.Ausstehend)
@@ -265,6 +271,7 @@ public sealed class TwilioQuittungen
         // Nach Sitzungsende bleibt nur das Abschlussereignis.
         _marken.Clear();
         _markenReihenfolge.Clear();
+        _quittiert.Clear();
         _clears.Clear();
         _ereignisse.Clear();
 

@@ -38,6 +38,9 @@ public sealed class TwilioTelefonie : ITelephony, IHostedService, IStromSteuerun
     public const string StatusPfad = "/twilio/status";
     private const string StatusAntwort = "einsatzklar-ok";
 
+    /// <summary>Größte angenommene Nachricht im Media Stream; Twilio-Nachrichten sind weit kleiner.</summary>
+    private const int MaxNachrichtBytes = 64 * 1024;
+
     /// <summary>
     /// Wie lange ein zugelassener Anruf Zeit hat, sich mit dem Token am Media Stream zu melden.
     /// </summary>
@@ -518,6 +521,11 @@ public sealed class TwilioTelefonie : ITelephony, IHostedService, IStromSteuerun
                 var ergebnis = await socket.ReceiveAsync(puffer, ct);
                 if (ergebnis.MessageType == WebSocketMessageType.Close)
                     break;
+                if (nachricht.Length + ergebnis.Count > MaxNachrichtBytes)
+                {
+                    await socket.CloseOutputAsync(WebSocketCloseStatus.MessageTooBig, "Nachricht zu groß", ct);
+                    break;
+                }
                 nachricht.Write(puffer, 0, ergebnis.Count);
                 if (ergebnis.EndOfMessage)
                 {

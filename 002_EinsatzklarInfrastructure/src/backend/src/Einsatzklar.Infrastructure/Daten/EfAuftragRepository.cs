@@ -175,7 +175,8 @@ public sealed class EfAuftragRepository : IAuftragRepository
         g.KontaktName = auftrag.Kunde.Name; g.KontaktTelefon = auftrag.Kunde.Telefonnummer;
         g.KontaktEmail = auftrag.Kunde.Email; g.KontaktAdresse = auftrag.Kunde.Adresse; g.KontaktCrmId = auftrag.Kunde.CrmId;
         if (auftrag.VerlaufGeloeschtAm is { } bgz && g.VerlaufGeloeschtAm != bgz) g.VerlaufLoeschen(bgz);
-        g.Verlauf = auftrag.Gespraechsverlauf;
+        // Ein gelöschter Verlauf bleibt gelöscht, auch wenn eine ältere Fassung gespeichert wird.
+        if (g.VerlaufGeloeschtAm is null) g.Verlauf = auftrag.Gespraechsverlauf;
         v.Anliegen = auftrag.Anliegen; v.Gewerk = auftrag.Gewerk;
         v.Einsatzadresse = auftrag.Einsatzadresse; v.Rueckrufwunsch = auftrag.Rueckrufwunsch;
         v.Dringlichkeit = auftrag.Dringlichkeit; v.Zusammenfassung = auftrag.Zusammenfassung;

@@ -101,7 +101,17 @@ public sealed class TwilioMedienStrom : IAudioEingabe, IAudioAusgabe
         var mulaw = TelefonAudio.ZuTelefon(audio.Span);
 
         long generation;
-        using (_sperre.EnterScope()) { generation = _generation; }
+        long wiedergabeEnde;
+        using (_sperre.EnterScope())
+        {
+            generation = _generation;
+            // Die neue Wiedergabe schließt an das Ende der noch laufenden an. Das Ende gilt schon
+            // während des Sendens, damit eine Leerung auch die bereits gesendeten Stücke erfasst.
+            var beginn = Math.Max(_zeit.GetTimestamp(), _wiedergabeEnde);
+            var dauer = TimeSpan.FromSeconds(mulaw.Length / (double)BytesProSekundeTelefon);
+            _wiedergabeEnde = beginn + (long)(dauer.TotalSeconds * _zeit.TimestampFrequency);
+            wiedergabeEnde = _wiedergabeEnde;
+        }
 
         try
         {
@@ -129,14 +139,10 @@ public sealed class TwilioMedienStrom : IAudioEingabe, IAudioAusgabe
             throw;
         }
 
-        long wiedergabeEnde;
+        // Nach dem letzten Stück geleert: es bleibt nichts abzuwarten, was noch gespielt würde.
         using (_sperre.EnterScope())
         {
-            // Die neue Wiedergabe schließt an das Ende der noch laufenden an.
-            var beginn = Math.Max(_zeit.GetTimestamp(), _wiedergabeEnde);
-            var dauer = TimeSpan.FromSeconds(mulaw.Length / (double)BytesProSekundeTelefon);
-            _wiedergabeEnde = beginn + (long)(dauer.TotalSeconds * _zeit.TimestampFrequency);
-            wiedergabeEnde = _wiedergabeEnde;
+            if (_generation != generation) { wiedergabeEnde = _wiedergabeEnde; }
         }
 
         try
