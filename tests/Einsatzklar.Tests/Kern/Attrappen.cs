@@ -106,7 +106,8 @@ public sealed class SkriptLlm(params Func<LlmAntwort>[] antworten) : ILlmClient,
 
 public static class Vorgaenge
 {
-    public static Auftrag Neu(Kanal kanal = Kanal.Telefon, Dringlichkeit dringlichkeit = Dringlichkeit.Normal, string? aufgabe = null) => new()
+    public static Auftrag Neu(Kanal kanal = Kanal.Telefon, Dringlichkeit dringlichkeit = Dringlichkeit.Normal, string? aufgabe = null,
+        IReadOnlyList<VorgangFeld>? felder = null) => new()
     {
         Kunde = new Kunde { Name = "Erika Muster", Telefonnummer = "+491701234567" },
         Anliegen = "Heizung ausgefallen",
@@ -114,6 +115,7 @@ public static class Vorgaenge
         Einsatzadresse = "Hauptstraße 5, 12345 Berlin",
         Dringlichkeit = dringlichkeit,
         Kanal = kanal,
-        Zusammenfassung = "Heizung im ganzen Haus aus."
+        Zusammenfassung = "Heizung im ganzen Haus aus.",
+        Felder = felder ?? []
     };
 }

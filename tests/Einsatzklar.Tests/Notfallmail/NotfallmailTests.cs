@@ -14,12 +14,14 @@ public class NotfallmailTests
         => new(_ablage, new CrmAttrappe(), _mail, new AuftragsEinstellungen { NotfallmailSofort = sofort }, branchen: branchen);
 
     [Theory]
-    [InlineData(false)]
-    [InlineData(true)]
-    public async Task Notfall_geht_beim_Ablegen_ungeprueft_raus_und_nach_der_Freigabe_nur_korrigiert(bool geaendert)
+    [InlineData(false, false)]
+    [InlineData(true, false)]
+    [InlineData(false, true)]
+    public async Task Notfall_geht_beim_Ablegen_ungeprueft_raus_und_nach_der_Freigabe_nur_korrigiert(bool geaendert, bool feldGeaendert)
     {
         var verwaltung = Verwaltung();
-        var auftrag = Vorgaenge.Neu(dringlichkeit: Dringlichkeit.Notfall);
+        var feld = new VorgangFeld { Schluessel = "heizungsart", Bezeichnung = "Heizungsart", Typ = FeldTyp.Text, Wert = "Gas" };
+        var auftrag = Vorgaenge.Neu(dringlichkeit: Dringlichkeit.Notfall, felder: [feld]);
 
         await verwaltung.AblegenAsync(auftrag);
 
@@ -31,14 +33,17 @@ public class NotfallmailTests
         Assert.Equal(AuftragsMail.Fingerabdruck(auftrag), auftrag.NotfallmailFingerabdruck);
         Assert.Equal(2, _ablage.Speicherungen);
 
+        Assert.Contains("Heizungsart: Gas", erste.Text);
         if (geaendert) auftrag.Einsatzadresse = "Nebenstraße 7, 12345 Berlin";
+        // Auch eine Angabe aus dem Vorgangstyp stand in der Notfall-Mail.
+        if (feldGeaendert) feld.Wert = "Öl";
         await verwaltung.FreigebenAsync(auftrag);
 
-        if (geaendert)
+        if (geaendert || feldGeaendert)
         {
             Assert.Equal(2, _mail.Gesendet.Count);
             Assert.StartsWith("[NOTFALL – korrigiert]", _mail.Gesendet[1].Betreff);
-            Assert.Contains("Nebenstraße 7", _mail.Gesendet[1].Text);
+            Assert.Contains(geaendert ? "Nebenstraße 7" : "Heizungsart: Öl", _mail.Gesendet[1].Text);
         }
         else
         {

@@ -47,7 +47,8 @@ public static class AuftragsMail
             auftrag.Gewerk ?? "",
             auftrag.Dringlichkeit.ToString(),
             auftrag.Rueckrufwunsch ?? "",
-            auftrag.Zusammenfassung.Trim()
+            auftrag.Zusammenfassung.Trim(),
+            .. WeitereAngaben(auftrag).Select(f => $"{f.Bezeichnung}: {f.Wert!.Trim()}")
         ];
         var bytes = SHA256.HashData(Encoding.UTF8.GetBytes(string.Join('\u001F', teile)));
         return Convert.ToHexString(bytes);

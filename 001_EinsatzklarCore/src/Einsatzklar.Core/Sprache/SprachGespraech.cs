@@ -259,7 +259,7 @@ public sealed partial class SprachGespraech
     private async Task<IReadOnlyList<Gefahr>> FallAAbwartenAsync(Ansage unterbrochen, ChannelReader<Aussage> aussagen, CancellationToken ct)
     {
         long beginn = _zeit.GetTimestamp();
-        string eigene = string.Join(" ", _dialog.Verlauf.Where(n => n.Sprecher == Sprecher.Assistent).Select(n => n.Text));
+        string eigene = string.Join(" ", _dialog.Verlauf.Where(n => n.Sprecher == Sprecher.Assistent).Select(n => n.Text).Concat(_zusaetzlichGesprochen));
         while (true)
         {
             if (_fallAPuffer.Count < MaxFallAPuffer && aussagen.TryRead(out Aussage aussage))

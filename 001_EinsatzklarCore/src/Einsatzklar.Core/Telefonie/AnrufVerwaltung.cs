@@ -199,7 +199,12 @@ public sealed class AnrufVerwaltung : IDisposable
         Melden();
 
         using var abbruch = new CancellationTokenSource();
-        _ = anruf.Beendet.ContinueWith(_ => abbruch.Cancel(), TaskScheduler.Default);
+        _ = anruf.Beendet.ContinueWith(_ =>
+        {
+            // Endet die Leitung erst nach dem Anruf, ist die Quelle schon freigegeben.
+            try { abbruch.Cancel(); }
+            catch (ObjectDisposedException) { }
+        }, TaskScheduler.Default);
         try
         {
             await gespraech.AusfuehrenAsync(abbruch.Token).ConfigureAwait(false);

@@ -128,8 +128,9 @@ public sealed class WissensVerwaltung(IWissensAblage ablage)
             .GroupBy(f => f.Wochentag)
             .OrderBy(g => ((int)g.Key + 6) % 7))
         {
-            var name = System.Globalization.CultureInfo.GetCultureInfo("de-DE")
-                .DateTimeFormat.GetDayName(tag.Key);
+            var name = Enum.IsDefined(tag.Key)
+                ? System.Globalization.CultureInfo.GetCultureInfo("de-DE").DateTimeFormat.GetDayName(tag.Key)
+                : tag.Key.ToString();
             if (!Enum.IsDefined(tag.Key))
             {
                 fehler.Add("Unbekannter Wochentag.");
