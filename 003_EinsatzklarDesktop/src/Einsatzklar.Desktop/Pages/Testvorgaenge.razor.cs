@@ -303,7 +303,10 @@ public class Testvorgaenge : ComponentBase, IDisposable
             beschaeftigt = false;
             loeschenBestaetigen = false;
         }
+        // Das Neuladen darf den Fehler des Löschens nicht verdecken.
+        var loeschFehler = fehler;
         await LadenAsync();
+        fehler = loeschFehler ?? fehler;
     }
 
     private static string Kurz(string text) => text.Length <= 60 ? text : text[..57] + "…";

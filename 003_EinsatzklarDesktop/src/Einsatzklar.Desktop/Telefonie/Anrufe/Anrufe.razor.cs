@@ -197,7 +197,7 @@ public class Anrufe : ComponentBase, IDisposable
             builder.AddAttribute(94, "class", "liste");
             builder.AddAttribute(95, Bereich);
             builder.AddMarkupContent(96, "<tr b-7qdfoksde7><th b-7qdfoksde7>Beginn</th><th b-7qdfoksde7>Art</th><th b-7qdfoksde7>Status</th><th b-7qdfoksde7>Vorgang</th></tr>");
-            foreach (var anruf in Verwaltung.Anrufe.Skip(1))
+            foreach (var anruf in Verwaltung.Anrufe.Where(a => a != aktuell))
             {
                 builder.OpenElement(97, "tr");
                 builder.AddAttribute(98, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { aktuell = anruf; }));
