@@ -1,8 +1,8 @@
 namespace Einsatzklar.Core.Abstractions;
 
 /// <summary>
-/// Token-Verbrauch eines oder mehrerer <see cref="ILlm.Aufrufen"/> (änderung.md
-/// A.8.2 – Metrik und Steuergröße des Absenkungsgebots; Anthropic-Felder).
+/// Token-Verbrauch eines oder mehrerer <see cref="ILlmSitzung.SendenAsync"/>
+/// (Metrik und Steuergröße des Absenkungsgebots; Anthropic-Felder).
 /// Das Gebot selbst ist ein String in den Metriken – die Zahl ist 15-spezifisch.
 /// </summary>
 /// <param name="Eingabe">Unverändert verarbeitete Eingabe-Tokens (ohne Cache-Anteile).</param>
@@ -18,14 +18,14 @@ public sealed record LlmVerbrauch(
     /// <summary>
     /// Anthropic meldet <c>input_tokens</c> ohne die bei Multi-Turn-Prompts größten
     /// Anteile; die Steuergröße des Gebots ist daher die Summe aller drei
-    /// Feld-Varianten (änderung.md A.8.2).
+    /// Feld-Varianten.
     /// </summary>
     public long EingabeGesamt => Eingabe + CacheGeschrieben + CacheGelesen;
 
     /// <summary>
     /// Summe zweier Verbräuche – einziger korrekter Weg zum Mehrfach-Durchlauf-
-    /// Aggregat. Die Regel steht in dieser Datei, nicht in den Aufrufern:
-    /// C.3-Werkzeugschleife, änderung.md A.8.2.
+    /// Aggregat. Die Regel steht in dieser Datei, nicht in den Aufrufern
+    /// der Werkzeugschleife.
     /// </summary>
     public LlmVerbrauch Plus(LlmVerbrauch v) =>
         new(Eingabe + v.Eingabe,
@@ -35,7 +35,7 @@ public sealed record LlmVerbrauch(
 
     /// <summary>
     /// Ohne Quelle (Fake, exploratives KiDokumentaufruf) und bei ausnahmslosem
-    /// Werkzeugeinsatz (§12-Batch) – änderung.md A.8.2.
+    /// Werkzeugeinsatz (§12-Batch).
     /// </summary>
     public static LlmVerbrauch Null { get; } = new(0, 0, 0, 0);
 }

@@ -13,7 +13,6 @@ public interface ITextToSpeech
         string text,
         [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken cancellationToken = default)
     {
-        var audio = await SprechenAsync(text, cancellationToken);
-        yield return audio;
+        yield return await SprechenAsync(text, cancellationToken);
     }
 }

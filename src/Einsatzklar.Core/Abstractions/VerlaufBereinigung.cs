@@ -1,7 +1,7 @@
 namespace Einsatzklar.Core.Abstractions;
 
 /// <summary>
-/// Ergebnis einer Schattenkopie-Pflege (siehe <see cref="ISchattenkopie.VerlaufPflegen"/>).
+/// Ergebnis einer Schattenkopie-Pflege (siehe <see cref="IAuftragRepository.VerlaeufeBereinigenAsync"/>).
 /// </summary>
 /// <param name="Geloescht">
 /// Eintraege vor dem <c>RetentionAbJahr</c>-Stichtag entfernt; ihre Dateien

@@ -123,5 +123,5 @@ public static class DialogWerkzeuge
     }
 
     private static JsonElement Schema(JsonObject schema) =>
-        JsonSerializer.SerializeToElement(schema, (JsonSerializerOptions?)null);
+        JsonSerializer.SerializeToElement(schema);
 }

@@ -238,15 +238,15 @@ public static class PromptGenerator
                 _ => f.Typ.ToString(),
             };
             var kontakt = GespraechsErfassung.Rolle(aufgabe, f) is null ? "" : ", Kontaktangabe für alle Anliegen";
-            var gewerk = f.Schluessel == "gewerk" && !string.IsNullOrWhiteSpace(gewerke)
+            var zusatz = f.Schluessel == "gewerk" && !string.IsNullOrWhiteSpace(gewerke)
                 ? $"; eines von: {Text(gewerke)} oder Sonstiges"
                 : "";
             // Das Feld Dringlichkeit trägt eine Begründung, die die KI eigenständig speichert.
             if (f.Schluessel == "dringlichkeit")
             {
-                gewerk += "; dazu immer eine kurze Begründung unter dem Feldschlüssel dringlichkeit_begruendung";
+                zusatz += "; dazu immer eine kurze Begründung unter dem Feldschlüssel dringlichkeit_begruendung";
             }
-            p.AppendLine($"- {Text(f.Bezeichnung)} (Feldschlüssel {f.Schluessel}, {typ}{kontakt}{gewerk})");
+            p.AppendLine($"- {Text(f.Bezeichnung)} (Feldschlüssel {f.Schluessel}, {typ}{kontakt}{zusatz})");
         }
     }
 

@@ -978,9 +978,9 @@ public sealed class TelefonDialog
             var hinweise = new List<string>();
             if (vorzeitig) hinweise.Add("Gespräch vorzeitig beendet, Angaben unvollständig.");
             if (_sicherheitMoeglicherweiseUnvollstaendig) hinweise.Add(SicherheitshinweiseUnvollstaendigVermerk);
-            if (e.IstWeitergeleitet) hinweise.Add(Satz("An einen Menschen weitergeleitet: " + e.WeiterleitungGrund));
-            if (anliegen.Zusammenfassung is { } zusammenfassung) hinweise.Add(Satz(zusammenfassung));
-            else if (anliegenText != NichtErfasst) hinweise.Add(Satz(anliegenText));
+            if (e.IstWeitergeleitet) hinweise.Add(MitSatzzeichen("An einen Menschen weitergeleitet: " + e.WeiterleitungGrund));
+            if (anliegen.Zusammenfassung is { } zusammenfassung) hinweise.Add(MitSatzzeichen(zusammenfassung));
+            else if (anliegenText != NichtErfasst) hinweise.Add(MitSatzzeichen(anliegenText));
             else if (!e.IstWeitergeleitet) hinweise.Add("Anliegen nicht erfasst.");
             if (fehlend.Count > 0) hinweise.Add("Fehlende Pflichtangaben: " + string.Join(", ", fehlend.Select(f => f.Bezeichnung)) + ".");
             if (e.TelefonKandidat is { } kandidat)
@@ -1057,7 +1057,7 @@ public sealed class TelefonDialog
     {
         var erfassung = Erfassung;
         var du = Betrieb.Gestaltung.Anrede == Anrede.Du;
-        var saetze = erfassung.Anliegen.Select(AnliegenText).Where(t => t != NichtErfasst).Select(Satz).ToList();
+        var saetze = erfassung.Anliegen.Select(AnliegenText).Where(t => t != NichtErfasst).Select(MitSatzzeichen).ToList();
         var zusammenfassung = "Ich fasse kurz zusammen: " + (saetze.Count > 0 ? string.Join(" ", saetze)
             : du ? "Dein Anliegen ist notiert." : "Ihr Anliegen ist notiert.");
         var adressen = erfassung.Anliegen.Select(x => ErsterWert(x, FeldTyp.Adresse)).OfType<string>().Distinct().ToList();
@@ -1108,7 +1108,7 @@ public sealed class TelefonDialog
 
     private static bool EndetMitFrage(string text) => text.TrimEnd().EndsWith('?');
 
-    private static string Satz(string text)
+    private static string MitSatzzeichen(string text)
     {
         text = text.Trim();
         return text.EndsWith('.') || text.EndsWith('!') || text.EndsWith('?') ? text : text + ".";

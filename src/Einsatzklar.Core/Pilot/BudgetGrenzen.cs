@@ -27,7 +27,7 @@ public sealed record LlmPreise(
 
 /// <summary>
 /// Harte Grenzen eines Live-Laufs. Der Euro-Betrag muss der Testlauf ausdrücklich setzen – es gibt
-/// keinen Standardwert, der einen Lauf ermöglicht (Gewinnregel 2).
+/// keinen Standardwert, der einen Lauf ermöglicht.
 /// </summary>
 public sealed record LlmGrenzen(
     decimal EuroBudget,

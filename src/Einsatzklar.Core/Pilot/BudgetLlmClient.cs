@@ -5,7 +5,7 @@ namespace Einsatzklar.Core.Pilot;
 /// <summary>
 /// Austauschbarer Dienst, der vor jedem Aufruf sein Budget prüft und nach jedem Aufruf den
 /// Verbrauch verbucht – auch nach gescheitertem Aufruf. Ist das Budget erschöpft, kommt es nicht
-/// mehr zur Anbindung ans Modell (Plan-Schritt 5.4).
+/// mehr zur Anbindung ans Modell.
 /// </summary>
 public sealed class BudgetLlmClient : ILlmClient
 {

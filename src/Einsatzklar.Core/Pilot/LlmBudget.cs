@@ -5,7 +5,7 @@ namespace Einsatzklar.Core.Pilot;
 
 /// <summary>
 /// Zählt den Verbrauch eines Live-Laufs und hält den Lauf an, sobald eine harte Grenze fehlt oder
-/// überschritten würde (Plan-Abschnitt 6.10). Jeder Aufruf ist doppelt gebucht: mit der Vorab-
+/// überschritten würde. Jeder Aufruf ist doppelt gebucht: mit der Vorab-
 /// Schätzung <em>und</em> mit dem von der API ausgewiesenen Verbrauch. Liegt der ausgewiesene
 /// Verbrauch über der Schätzung, gilt der Lauf als nicht vollständig vor Ausgaben gesichert.
 /// </summary>

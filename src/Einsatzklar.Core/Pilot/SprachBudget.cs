@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Security;
 using System.Security.Cryptography;
+using Einsatzklar.Core.Abstractions;
 
 namespace Einsatzklar.Core.Pilot;
 
@@ -53,7 +54,7 @@ public sealed class SprachBudget
     public int Fehler { get; private set; }
     public string? Gestoppt { get; private set; }
 
-    public double AudioSekunden => AudioBytes / 32_000d; // PCM 16 kHz mono, 16 Bit
+    public double AudioSekunden => AudioBytes / (double)AudioFormat.BytesProSekunde; // PCM 16 kHz mono, 16 Bit
 
     /// <summary>Geschätzte Kosten mit den Preisen dieser Instanz; ausschließlich Annahme, nicht live geprüft.</summary>
     public decimal KostenGeschaetzt =>

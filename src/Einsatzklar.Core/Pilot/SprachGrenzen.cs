@@ -1,7 +1,9 @@
+using Einsatzklar.Core.Abstractions;
+
 namespace Einsatzklar.Core.Pilot;
 
 /// <summary>
-/// Harte Grenzen eines Sprachtests (Plan-Schritt 5.3).
+/// Harte Grenzen eines Sprachtests.
 /// </summary>
 public sealed record SprachGrenzen(
     int MaxZeichen = 3000,
@@ -11,5 +13,5 @@ public sealed record SprachGrenzen(
     int SsmlZuschlag = 220)
 {
     /// <summary>Höchstmenge Roh-Audio (16 kHz · 2 Byte · 1 Kanal).</summary>
-    public long MaxAudioBytes => MaxAudioSekunden * 32000L;
+    public long MaxAudioBytes => MaxAudioSekunden * (long)AudioFormat.BytesProSekunde;
 }
