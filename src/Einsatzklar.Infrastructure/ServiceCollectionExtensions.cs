@@ -254,7 +254,7 @@ public static class ServiceCollectionExtensions
     private static bool CloudflareDienstEingerichtet(string dienstName)
     {
         if (!OperatingSystem.IsWindows()) return false;
-        using var taste = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\" + dienstName, false);
-        return taste != null;
+        using var schluessel = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\" + dienstName, false);
+        return schluessel != null;
     }
 }

@@ -60,7 +60,6 @@ public static class AltschemaStaende
         {
             var ist = spalten.Single(s => s[0] == soll.Name);
             var soll_not_null = soll.NichtNull ? "1" : "0";
-            var soll_pk = soll.Schluessel ? "1" : "0";
             var typ_ok = string.Equals(ist[1], "TEXT", StringComparison.OrdinalIgnoreCase);
             var notnull_ok = ist[2] == soll_not_null;
             var dflt_ok = ist[3] is null;

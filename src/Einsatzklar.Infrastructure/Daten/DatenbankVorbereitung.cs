@@ -282,14 +282,14 @@ public sealed class DatenbankVorbereitung
     /// </summary>
     private static void VerlaufPruefen(string datei, IReadOnlyList<string> bekannt, Sicherung? sicherung)
     {
-        using var prufung = new SqliteConnection(new SqliteConnectionStringBuilder
+        using var pruefung = new SqliteConnection(new SqliteConnectionStringBuilder
         {
             DataSource = datei,
             Mode = SqliteOpenMode.ReadOnly,
             Pooling = false,
         }.ToString());
-        prufung.Open();
-        var nachher = AltschemaStaende.Untersuchen(prufung).Verlauf ?? Array.Empty<string>();
+        pruefung.Open();
+        var nachher = AltschemaStaende.Untersuchen(pruefung).Verlauf ?? Array.Empty<string>();
         if (!nachher.SequenceEqual(bekannt, StringComparer.Ordinal))
         {
             throw Fehler(DatenbankFehlerart.MigrationFehlgeschlagen,
@@ -300,13 +300,13 @@ public sealed class DatenbankVorbereitung
     }
 
     /// <summary>
-    /// Prüft nach der Vorbereitung, dass die Datei der erwarteten Struktur von
-    /// Phase 1c entspricht. Für einen anderen Migrationsstand ist keine
+    /// Prüft nach der Vorbereitung, dass die Datei der erwarteten Struktur
+    /// entspricht. Für einen anderen Migrationsstand ist keine
     /// Strukturprüfung hinterlegt; das wird abgewiesen.
     /// </summary>
     private void StrukturPruefen(string datei, IReadOnlyList<string> bekannt, VorbereitungsErgebnis ergebnis)
     {
-        if (!bekannt.SequenceEqual(Phase1cSchema.Migrationsstand, StringComparer.Ordinal))
+        if (!bekannt.SequenceEqual(Sollschema.Migrationsstand, StringComparer.Ordinal))
         {
             if (_kontextAnpassen is not null)
             {
@@ -329,7 +329,7 @@ public sealed class DatenbankVorbereitung
                 Pooling = false,
             }.ToString());
             verbindung.Open();
-            abweichungen = Phase1cSchema.Abweichungen(verbindung);
+            abweichungen = Sollschema.Abweichungen(verbindung);
         }
         catch (SqliteException ausnahme)
         {

@@ -80,8 +80,8 @@ public sealed class EfAuftragRepository : IAuftragRepository
                 var alterVerlauf = vorhanden.Gespraech.VerlaufGeloeschtAm;
                 Uebernehmen(auftrag, vorhanden);
                 verlaufJetztGeloescht = auftrag.Gespraechsverlauf is null
-                    && auftrag.VerlaufGeloeschtAm is { } bgz
-                    && bgz != alterVerlauf;
+                    && auftrag.VerlaufGeloeschtAm is { } geloeschtAm
+                    && geloeschtAm != alterVerlauf;
             }
             await db.SaveChangesAsync(cancellationToken);
             if (verlaufJetztGeloescht)
@@ -174,7 +174,7 @@ public sealed class EfAuftragRepository : IAuftragRepository
         var g = v.Gespraech;
         g.KontaktName = auftrag.Kunde.Name; g.KontaktTelefon = auftrag.Kunde.Telefonnummer;
         g.KontaktEmail = auftrag.Kunde.Email; g.KontaktAdresse = auftrag.Kunde.Adresse; g.KontaktCrmId = auftrag.Kunde.CrmId;
-        if (auftrag.VerlaufGeloeschtAm is { } bgz && g.VerlaufGeloeschtAm != bgz) g.VerlaufLoeschen(bgz);
+        if (auftrag.VerlaufGeloeschtAm is { } geloeschtAm && g.VerlaufGeloeschtAm != geloeschtAm) g.VerlaufLoeschen(geloeschtAm);
         // Ein gelöschter Verlauf bleibt gelöscht, auch wenn eine ältere Fassung gespeichert wird.
         if (g.VerlaufGeloeschtAm is null) g.Verlauf = auftrag.Gespraechsverlauf;
         v.Anliegen = auftrag.Anliegen; v.Gewerk = auftrag.Gewerk;

@@ -36,7 +36,7 @@ namespace Einsatzklar.Infrastructure.Daten
         public async Task<string> GewaehltAsync(CancellationToken cancellationToken = default)
         {
             await using var db = await kontexte.CreateDbContextAsync(cancellationToken);
-            var wert = await db.Set<Branche>().AsNoTracking().Where(b => EF.Property<bool>(b, Phase2Modell.Gewaehlt)).Select(b => b.Schluessel).FirstOrDefaultAsync(cancellationToken);
+            var wert = await db.Set<Branche>().AsNoTracking().Where(b => EF.Property<bool>(b, VorlagenModell.Gewaehlt)).Select(b => b.Schluessel).FirstOrDefaultAsync(cancellationToken);
             return wert ?? "";
         }
 
@@ -49,16 +49,16 @@ namespace Einsatzklar.Infrastructure.Daten
             var gewaehlt = waehlen;
             if (await db.Set<Branche>().FirstOrDefaultAsync(b => b.Schluessel == branche.Schluessel, cancellationToken) is { } vorhanden)
             {
-                gewaehlt |= db.Entry(vorhanden).Property<bool>(Phase2Modell.Gewaehlt).CurrentValue;
+                gewaehlt |= db.Entry(vorhanden).Property<bool>(VorlagenModell.Gewaehlt).CurrentValue;
                 db.Set<Branche>().Remove(vorhanden);
                 await db.SaveChangesAsync(cancellationToken);
             }
             if (waehlen)
                 foreach (var andere in await db.Set<Branche>().ToListAsync(cancellationToken))
-                    db.Entry(andere).Property<bool>(Phase2Modell.Gewaehlt).CurrentValue = false;
+                    db.Entry(andere).Property<bool>(VorlagenModell.Gewaehlt).CurrentValue = false;
             var neu = branche.Kopie();
             db.Set<Branche>().Add(neu);
-            db.Entry(neu).Property<bool>(Phase2Modell.Gewaehlt).CurrentValue = gewaehlt;
+            db.Entry(neu).Property<bool>(VorlagenModell.Gewaehlt).CurrentValue = gewaehlt;
             await db.SaveChangesAsync(cancellationToken);
             await tx.CommitAsync(cancellationToken);
         }

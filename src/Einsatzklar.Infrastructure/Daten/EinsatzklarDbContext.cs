@@ -12,10 +12,10 @@ namespace Einsatzklar.Infrastructure.Daten
 
         protected override void OnModelCreating(ModelBuilder modelBuilder)
         {
-            // Phase 1c (Schicht 7) — Gespraech, Vorgang, die bedingten Kundenfelder
-            Phase1cModell.Konfigurieren(modelBuilder);
-            Phase2Modell.Konfigurieren(modelBuilder);
-            Phase4Modell.Konfigurieren(modelBuilder);
+            // Gespraech, Vorgang, die bedingten Kundenfelder
+            GespraecheUndVorgaengeModell.Konfigurieren(modelBuilder);
+            VorlagenModell.Konfigurieren(modelBuilder);
+            WissenModell.Konfigurieren(modelBuilder);
         }
     }
 

@@ -59,7 +59,7 @@ public sealed class SmtpEmailVersand : IEmailVersand
         mail.Subject = nachricht.Betreff;
         mail.Body = new TextPart("plain") { Text = nachricht.Text };
 
-        var seiteOptionen = Enum.TryParse<SecureSocketOptions>(optionen.Verschluesselung, true, out var modus)
+        var verschluesselung = Enum.TryParse<SecureSocketOptions>(optionen.Verschluesselung, true, out var modus)
             ? modus
             : SecureSocketOptions.StartTls;
 
@@ -67,7 +67,7 @@ public sealed class SmtpEmailVersand : IEmailVersand
         client.Timeout = 30_000;
         try
         {
-            await client.ConnectAsync(optionen.SmtpHost.Trim(), optionen.SmtpPort, seiteOptionen, cancellationToken);
+            await client.ConnectAsync(optionen.SmtpHost.Trim(), optionen.SmtpPort, verschluesselung, cancellationToken);
             if (optionen.Anmelden)
                 await client.AuthenticateAsync(
                     (string.IsNullOrWhiteSpace(optionen.Benutzer) ? optionen.Absender : optionen.Benutzer).Trim(),

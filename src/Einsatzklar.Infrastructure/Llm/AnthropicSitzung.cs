@@ -152,9 +152,9 @@ internal sealed class AnthropicSitzung : ILlmSitzung
             {
                 blockParams.Add(new ThinkingBlockParam { Thinking = denken.Thinking, Signature = denken.Signature });
             }
-            else if (block.TryPickRedactedThinking(out var geschwaertzt))
+            else if (block.TryPickRedactedThinking(out var geschwaerzt))
             {
-                blockParams.Add(new RedactedThinkingBlockParam { Data = geschwaertzt.Data });
+                blockParams.Add(new RedactedThinkingBlockParam { Data = geschwaerzt.Data });
             }
             else if (block.TryPickToolUse(out var aufruf))
             {

@@ -78,14 +78,13 @@ public sealed class GeschuetzteZugaenge
             var daten = new Dictionary<string, string>(Laden(), StringComparer.OrdinalIgnoreCase);
             foreach (var (schluessel, wert) in aenderungen)
             {
-                var k = schluessel; var w = wert;
-                if (string.IsNullOrWhiteSpace(w))
+                if (string.IsNullOrWhiteSpace(wert))
                 {
-                    daten.Remove(k);
+                    daten.Remove(schluessel);
                 }
                 else
                 {
-                    daten[k] = w.Trim();
+                    daten[schluessel] = wert.Trim();
                 }
             }
             var klartext = JsonSerializer.SerializeToUtf8Bytes(daten);

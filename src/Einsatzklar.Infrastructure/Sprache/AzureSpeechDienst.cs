@@ -57,7 +57,7 @@ public sealed class AzureSpeechDienst : ISpeechToText, ITextToSpeech, IDisposabl
         var config = Konfiguration();
         config.SpeechRecognitionLanguage = _optionen.Sprache;
         config.SetProperty(PropertyId.Speech_SegmentationSilenceTimeoutMs, _optionen.SprechpauseMs.ToString());
-        var format = AudioStreamFormat.GetWaveFormatPCM(16_000, 16, 1);
+        var format = AudioStreamFormat.GetWaveFormatPCM(AudioFormat.Abtastrate, AudioFormat.BitsProAbtastwert, AudioFormat.Kanaele);
         using var eingang = AudioInputStream.CreatePushStream(format);
         using var audioKonfiguration = AudioConfig.FromStreamInput(eingang);
         using var erkenner = new SpeechRecognizer(config, audioKonfiguration);

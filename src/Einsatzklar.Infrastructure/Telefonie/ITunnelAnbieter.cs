@@ -190,9 +190,9 @@ public sealed class CloudflareAnbieter : ITunnelAnbieter
             return null;
         try
         {
-            var umgekehrt = token.Trim().Replace('-', '+').Replace('_', '/');
-            umgekehrt = umgekehrt.PadRight(umgekehrt.Length + (4 - umgekehrt.Length % 4) % 4, '=');
-            var json = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(umgekehrt));
+            var base64 = token.Trim().Replace('-', '+').Replace('_', '/');
+            base64 = base64.PadRight(base64.Length + (4 - base64.Length % 4) % 4, '=');
+            var json = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(base64));
             using var dokument = System.Text.Json.JsonDocument.Parse(json);
             var wurzel = dokument.RootElement;
             if (wurzel.ValueKind != System.Text.Json.JsonValueKind.Object) return null;
@@ -202,10 +202,10 @@ public sealed class CloudflareAnbieter : ITunnelAnbieter
             if (!wurzel.TryGetProperty("s", out var schluessel)
                 || schluessel.ValueKind != System.Text.Json.JsonValueKind.String
                 || string.IsNullOrWhiteSpace(schluessel.GetString())) return null;
-            if (!wurzel.TryGetProperty("t", out var artefakt)
-                || artefakt.ValueKind != System.Text.Json.JsonValueKind.String)
+            if (!wurzel.TryGetProperty("t", out var kennung)
+                || kennung.ValueKind != System.Text.Json.JsonValueKind.String)
                 return null;
-            return Guid.TryParse(artefakt.GetString(), out var guid) ? guid : null;
+            return Guid.TryParse(kennung.GetString(), out var guid) ? guid : null;
         }
         catch (Exception ex) when (ex is FormatException or System.Text.Json.JsonException
                                   or ArgumentException)
@@ -257,7 +257,7 @@ public sealed class CloudflareAnbieter : ITunnelAnbieter
             if (schluessel is null)
                 return false;
         }
-        var hier = false;
+        var laeuftAlsDienst = false;
         foreach (var prozess in System.Diagnostics.Process.GetProcessesByName("cloudflared"))
         {
             using (prozess)
@@ -266,7 +266,7 @@ public sealed class CloudflareAnbieter : ITunnelAnbieter
                 {
                     // Sitzung 0: ein Hintergrunddienst, nicht ein in der Benutzersitzung
                     // gestarteter Prozess.
-                    hier |= prozess.SessionId == 0;
+                    laeuftAlsDienst |= prozess.SessionId == 0;
                 }
                 catch (InvalidOperationException)
                 {
@@ -274,7 +274,7 @@ public sealed class CloudflareAnbieter : ITunnelAnbieter
                 }
             }
         }
-        return hier;
+        return laeuftAlsDienst;
     }
 
     private static readonly System.Text.RegularExpressions.Regex Anmeldung = new(

@@ -5,7 +5,7 @@ using Einsatzklar.Core.Pilot;
 namespace Einsatzklar.Infrastructure.Telefonie;
 
 /// <summary>
-/// Sprachdienste für den Integrationstest (zweite Stufe der Pilotforderung).
+/// Sprachdienste für den Integrationstest.
 ///
 /// Unabhängig von der Feldregler-Aktivierung muss der ganze
 /// Telefon-&gt;Azure-STT-&gt;Kern-&gt;Azure-TTS-&gt;Telefon-Pfad gemessen sein (Spez

@@ -320,8 +320,8 @@ public sealed class TwilioMedienStrom : IAudioEingabe, IAudioAusgabe
                 var parameter = new Dictionary<string, string>();
                 if (teil.TryGetProperty("customParameters", out var eigene))
                 {
-                    foreach (var tresor in eigene.EnumerateObject())
-                    { parameter[tresor.Name] = tresor.Value.GetString() ?? ""; }
+                    foreach (var eintrag in eigene.EnumerateObject())
+                    { parameter[eintrag.Name] = eintrag.Value.GetString() ?? ""; }
                 }
                 _start.TrySetResult(new StreamStart(
                     teil.GetProperty("streamSid").GetString()!,

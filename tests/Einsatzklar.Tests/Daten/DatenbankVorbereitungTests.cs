@@ -28,7 +28,7 @@ public sealed class DatenbankVorbereitungTests
 
         var erster = await Starten();
         Assert.Equal(DatenbankFall.NeuAngelegt, erster.Fall);
-        Assert.Equal(Phase1cSchema.Migrationsstand, erster.AngewendeteMigrationen);
+        Assert.Equal(Sollschema.Migrationsstand, erster.AngewendeteMigrationen);
 
         var zweiter = await Starten();
         Assert.Equal(DatenbankFall.Aktuell, zweiter.Fall);
@@ -63,7 +63,7 @@ public sealed class DatenbankVorbereitungTests
         var ergebnis = StartAblauf.StandardVorbereitung().Vorbereiten(ordner.Datei);
 
         Assert.Equal(DatenbankFall.Uebernommen, ergebnis.Fall);
-        Assert.Equal(Phase1cSchema.Migrationsstand, ergebnis.AngewendeteMigrationen);
+        Assert.Equal(Sollschema.Migrationsstand, ergebnis.AngewendeteMigrationen);
         var sicherung = Assert.IsType<Sicherung>(ergebnis.Sicherung);
         Assert.True(File.Exists(sicherung.Pfad));
         Assert.Equal(DatenbankSicherung.Sicherungsordner(ordner.Datei), Path.GetDirectoryName(sicherung.Pfad));

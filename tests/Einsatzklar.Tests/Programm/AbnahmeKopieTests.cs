@@ -18,7 +18,7 @@ public sealed class AbnahmeKopieTests
         var ziel = Abnahmemodus.Pruefen(ordner.Unterordner("abnahme"), [produktiv]);
         var zeilen = AbnahmeKopie.Erstellen(quelle, ziel);
 
-        Assert.Equal(Phase1cSchema.Migrationsstand.Count, zeilen["__EFMigrationsHistory"]);
+        Assert.Equal(Sollschema.Migrationsstand.Count, zeilen["__EFMigrationsHistory"]);
         Assert.Equal(vorher, File.ReadAllBytes(quelle));
         Assert.False(File.Exists(ziel.DatenbankDatei + ".tmp"));
         // --abnahme startet danach auf der Kopie, die als aktuell gilt.

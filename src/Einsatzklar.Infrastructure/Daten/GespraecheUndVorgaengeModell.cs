@@ -5,11 +5,11 @@ using Microsoft.EntityFrameworkCore.Metadata.Builders;
 namespace Einsatzklar.Infrastructure.Daten
 {
     /// <summary>
-    /// Phase-1c-Modell (Schicht 7): <c>Gespraech</c> und <c>Vorgang</c> als echte Tabellen —
+    /// Modell der Gespräche und Vorgänge: <c>Gespraech</c> und <c>Vorgang</c> als echte Tabellen —
     /// der bisherige <c>Auftrag</c>-Bestand (Spec Ausschnitt B) liegt danach als
     /// Altbestand unberührt.
     /// </summary>
-    internal static class Phase1cModell
+    internal static class GespraecheUndVorgaengeModell
     {
         /// <summary>Die zwei neuen Tabellen mit ihren Fremdschlüsseln.</summary>
         public static void NeueTabellen(ModelBuilder modelBuilder)
@@ -19,7 +19,7 @@ namespace Einsatzklar.Infrastructure.Daten
         }
 
         /// <summary>
-        /// Die Tabelle <c>Auftraege</c> (Bestand bis Phase 1c) ist Altbestand: sie bleibt im
+        /// Die Tabelle <c>Auftraege</c> ist Altbestand: sie bleibt im
         /// Schema, damit nachgerüstete Datenbestände verstehbar bleiben, bekommt aber keine
         /// Migration mehr.
         /// </summary>
@@ -28,7 +28,7 @@ namespace Einsatzklar.Infrastructure.Daten
             modelBuilder.Entity<Auftrag>().ToTable(AuftragModell.Tabelle, t => t.ExcludeFromMigrations());
         }
 
-        /// <summary>Alle Phase-1c-Modellteile in einem Aufruf.</summary>
+        /// <summary>Alle Modellteile in einem Aufruf.</summary>
         public static void Konfigurieren(ModelBuilder modelBuilder)
         {
             AuftragModell.Konfigurieren(modelBuilder);

@@ -4,7 +4,7 @@ using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 
 namespace Einsatzklar.Infrastructure.Daten;
 
-internal static class Phase4Modell
+internal static class WissenModell
 {
     public const string Wissenseintraege = "Wissenseintraege";
     public const string Oeffnungszeiten = "Oeffnungszeiten";

@@ -7,7 +7,7 @@ using Microsoft.EntityFrameworkCore.Metadata.Builders;
 
 namespace Einsatzklar.Infrastructure.Daten;
 
-internal static class Phase2Modell
+internal static class VorlagenModell
 {
     public const string Branchen = "Branchen";
     public const string Aufgaben = "Aufgaben";

@@ -4,7 +4,7 @@ using Microsoft.Data.Sqlite;
 namespace Einsatzklar.Infrastructure.Daten;
 
 /// <summary>
-/// Das abgeschlossene Schemaziel von Phase 1C gegen einen bestehenden SQLite-Katalog.
+/// Das abgeschlossene Schemaziel gegen einen bestehenden SQLite-Katalog.
 /// Die Sollwerte sind explizit festgeschrieben; ein nachträglich hinzugefügtes
 /// Objekt verletzt die Prüfung als „unerwartetes Objekt" statt stillschweigend
 /// durchzurutschen.
@@ -13,10 +13,10 @@ namespace Einsatzklar.Infrastructure.Daten;
 /// Phase 3 und 4 bringen nur den Spaltenausbau der Aufgabe mit — die
 /// Tabellensollliste ist die der Vorphase unverändert.
 /// </summary>
-public static class Phase1cSchema
+public static class Sollschema
 {
-    /// <summary>Migration des abgeschlossenen Phase-1C-Ziels.</summary>
-    public const string Migration = "20261011000657_Gespraeche_und_Vorgaenge";
+    /// <summary>Migration der Gespräche und Vorgänge.</summary>
+    public const string GespraecheUndVorgaengeMigration = "20261011000657_Gespraeche_und_Vorgaenge";
 
     /// <summary>Phase-2-Fortschreibung — ergänzt <c>Branchen.Vorlage</c>
     /// und die Tabelle <c>Aufgaben</c>.</summary>
@@ -38,7 +38,7 @@ public static class Phase1cSchema
     public static IReadOnlyList<string> Migrationsstand { get; } =
     [
         "20261010160434_Baseline",
-        Migration,
+        GespraecheUndVorgaengeMigration,
         Phase2Migration,
         Phase3Migration,
         Phase4Migration
@@ -120,7 +120,7 @@ public static class Phase1cSchema
         $"{name} [{herkunft}, eindeutig {(eindeutig ? 1 : 0)}, partiell 0] ({string.Join(", ", spalten)})";
 
     /// <summary>
-    /// Alle Abweichungen des Kataloges vom 1C-Schema: fehlende und unerwartete
+    /// Alle Abweichungen des Kataloges vom Sollschema: fehlende und unerwartete
     /// Objekte (ohne SQLite-interne), jede Tabellenart außer normaler Tabelle
     /// (virtuell, ohne Rowid, strikt), Spaltenart (Name, Typ, NOT NULL,
     /// Standardwert, Primärschlüssel, verborgen), Fremdschlüssel (Aktionen,
@@ -138,42 +138,42 @@ public static class Phase1cSchema
             .Select(i => (Tabelle: t.Name, Name: i[..i.IndexOf(' ')])))
             .Where(i => i.Name != PrimaerschluesselIndex)
             .ToList();
-        List<string> a = [];
+        List<string> abweichungen = [];
 
         foreach (var soll in sollTabellen.Where(t => !Existiert("table", t.Name)))
         {
-            a.Add("Tabelle " + soll.Name + " fehlt.");
+            abweichungen.Add("Tabelle " + soll.Name + " fehlt.");
         }
 
         foreach (var soll in sollIndizes.Where(i => !Existiert("index", i.Name)))
         {
-            a.Add($"Index {soll.Name} (Tabelle {soll.Tabelle}) fehlt.");
+            abweichungen.Add($"Index {soll.Name} (Tabelle {soll.Tabelle}) fehlt.");
         }
 
         foreach (var objekt in objekte.Where(o => !(o[0] == "table" && sollTabellen.Any(t => t.Name == o[1]))
             && !(o[0] == "index" && sollIndizes.Any(i => i.Name == o[1] && i.Tabelle == o[2]))))
         {
-            a.Add($"Unerwartetes Objekt: {objekt[0]} {objekt[1]} (Tabelle {objekt[2]}).");
+            abweichungen.Add($"Unerwartetes Objekt: {objekt[0]} {objekt[1]} (Tabelle {objekt[2]}).");
         }
 
         foreach (var soll in sollTabellen.Where(t => Existiert("table", t.Name)))
         {
-            a.AddRange(TabelleAbweichungen(verbindung, soll));
+            abweichungen.AddRange(TabelleAbweichungen(verbindung, soll));
         }
 
         if (Existiert("table", Verlaufstabelle)
-            && !a.Any(a => a.Contains(Verlaufstabelle, StringComparison.Ordinal)))
+            && !abweichungen.Any(a => a.Contains(Verlaufstabelle, StringComparison.Ordinal)))
         {
             var stand = Zeilen(verbindung, "SELECT MigrationId FROM \"__EFMigrationsHistory\" ORDER BY MigrationId")
                 .Select(z => z[0] ?? "NULL").ToList();
             if (!stand.SequenceEqual(Migrationsstand, StringComparer.Ordinal))
             {
-                a.Add($"Migrationsverlauf ist [{string.Join(", ", stand)}], " +
+                abweichungen.Add($"Migrationsverlauf ist [{string.Join(", ", stand)}], " +
                     $"erwartet [{string.Join(", ", Migrationsstand)}].");
             }
         }
 
-        return a;
+        return abweichungen;
 
         bool Existiert(string typ, string name) => objekte.Any(o => o[0] == typ && o[1] == name);
     }
