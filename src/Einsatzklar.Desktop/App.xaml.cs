@@ -358,7 +358,7 @@ public partial class App : System.Windows.Application
                     if (zustand == "\"fehler\"")
                     {
                         oberflaechePruefung.Stop();
-                        GemeldeAbbruch("Die Oberfläche meldet einen Fehler");
+                        AbnahmeAbbrechen("Die Oberfläche meldet einen Fehler");
                     }
                 }
                 catch (Exception ausnahme)
@@ -376,7 +376,7 @@ public partial class App : System.Windows.Application
             {
                 var ordner = args.WebView.CoreWebView2?.Environment?.UserDataFolder;
                 if (!AbnahmeIsolation.WebViewOrdnerBestaetigt(erwartet, ordner))
-                { GemeldeAbbruch("WebView2 verwendet nicht den Datenordner des Abnahmeordners"); return; }
+                { AbnahmeAbbrechen("WebView2 verwendet nicht den Datenordner des Abnahmeordners"); return; }
                 try
                 {
                     var kern = args.WebView.CoreWebView2;
@@ -408,7 +408,7 @@ public partial class App : System.Windows.Application
                         throw new InvalidOperationException("SmartScreen ließ sich nicht abschalten");
                 }
                 catch (Exception ausnahme)
-                { GemeldeAbbruch("Die Browser-Einschränkungen des Abnahmemodus ließen sich nicht setzen (" + ausnahme.GetType().Name + ")"); return; }
+                { AbnahmeAbbrechen("Die Browser-Einschränkungen des Abnahmemodus ließen sich nicht setzen (" + ausnahme.GetType().Name + ")"); return; }
                 webViewBereit = true;
                 Log.Information("ABNAHMEMODUS: WebView2-Datenordner {Ordner}", ordner);
                 Log.Information("ABNAHMEMODUS: Browser nur über unerreichbaren Proxy, SmartScreen aus, nur App-Adressen");
@@ -422,11 +422,11 @@ public partial class App : System.Windows.Application
             frist.Tick += (_, _) =>
             {
                 frist.Stop();
-                if (!webViewBereit) { GemeldeAbbruch("WebView2 wurde nicht innerhalb von 60 Sekunden mit den Abnahme-Einschränkungen bereit"); return; }
+                if (!webViewBereit) { AbnahmeAbbrechen("WebView2 wurde nicht innerhalb von 60 Sekunden mit den Abnahme-Einschränkungen bereit"); return; }
                 if (!oberflaecheGeladen)
                 {
                     oberflaechePruefung.Stop();
-                    GemeldeAbbruch("Die Oberfläche wurde nicht innerhalb von 60 Sekunden geladen");
+                    AbnahmeAbbrechen("Die Oberfläche wurde nicht innerhalb von 60 Sekunden geladen");
                 }
             };
             frist.Start();
@@ -452,7 +452,7 @@ public partial class App : System.Windows.Application
     }
 
     /// <summary>Meldet einen nicht erfüllbaren Abnahmeschutz ohne die Oberfläche vorbeizulassen.</summary>
-    private void GemeldeAbbruch(string grund)
+    private void AbnahmeAbbrechen(string grund)
     {
         Log.Error("ABNAHMEMODUS: {Grund}; Abnahme beendet", grund);
         System.Windows.MessageBox.Show(grund + ". Die Abnahme wird beendet.",
@@ -540,7 +540,7 @@ public partial class App : System.Windows.Application
     {
         var abschnitt = konfiguration.GetSection("Gespraechsgestaltung");
         var standard = new Gespraechsgestaltung();
-        var gestaltung = new Gespraechsgestaltung
+        return new Gespraechsgestaltung
         {
             Stil = Gespraechsgestaltung.Wert(abschnitt["Stil"], standard.Stil),
             Antwortlaenge = Gespraechsgestaltung.Wert(abschnitt["Antwortlaenge"], standard.Antwortlaenge),
@@ -548,7 +548,6 @@ public partial class App : System.Windows.Application
             Begruessung = Gespraechsgestaltung.Wert(abschnitt["Begruessung"], standard.Begruessung),
             Verabschiedung = Gespraechsgestaltung.Wert(abschnitt["Verabschiedung"], standard.Verabschiedung)
         };
-        return gestaltung;
     }
 
     /// <summary>Holt eine vorhandene Sitzung nach vorn; true, wenn ein sichtbares Fenster gefunden wurde.</summary>

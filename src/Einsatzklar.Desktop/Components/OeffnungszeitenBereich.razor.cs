@@ -108,11 +108,11 @@ public class OeffnungszeitenBereich : ComponentBase
                 builder.OpenElement(51, "label");
                 builder.AddContent(52, "Bezeichnung ");
                 builder.OpenElement(53, "input");
-                builder.AddAttribute(54, "maxlength", 100);
+                builder.AddAttribute(54, "maxlength", WissensVerwaltung.MaxBezeichnung);
                 builder.AddAttribute(55, "placeholder", "Betriebsurlaub");
-                builder.AddAttribute(56, "value", BindConverter.FormatValue(s.Bezeichnung, (CultureInfo?)null));
+                builder.AddAttribute(56, "value", BindConverter.FormatValue(s.Bezeichnung));
                 builder.AddAttribute(57, "onchange",
-                    EventCallback.Factory.CreateBinder(this, (string v) => s.Bezeichnung = v, s.Bezeichnung, (CultureInfo?)null));
+                    EventCallback.Factory.CreateBinder(this, (string v) => s.Bezeichnung = v, s.Bezeichnung));
                 builder.SetUpdatesAttributeName("value");
                 builder.CloseElement();
                 builder.CloseElement();

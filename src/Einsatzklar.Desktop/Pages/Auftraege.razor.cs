@@ -514,7 +514,7 @@ public class Auftraege : ComponentBase, IDisposable
 
     protected override async Task OnInitializedAsync()
     {
-        Verwaltung.Geaendert += GeaendertAsync;
+        Verwaltung.Geaendert += Geaendert;
         assistentHinweis = Einrichtung.HinweisZeigen(Betrieb.Name, "Ihr SHK-Fachbetrieb",
             Konfiguration.GetValue<bool>("Einrichtung:HinweisAusgeblendet"));
         await LadenAsync();
@@ -544,7 +544,7 @@ public class Auftraege : ComponentBase, IDisposable
         }
     }
 
-    private void GeaendertAsync()
+    private void Geaendert()
     {
         _ = InvokeAsync(async () =>
         {
@@ -661,7 +661,7 @@ public class Auftraege : ComponentBase, IDisposable
 
     public void Dispose()
     {
-        Verwaltung.Geaendert -= GeaendertAsync;
+        Verwaltung.Geaendert -= Geaendert;
     }
 
     private sealed record Ansicht(AuftragStatus? Status, bool Test, string Text)

@@ -38,7 +38,7 @@ public class BranchenSeite : ComponentBase
     private bool speichern;
     private readonly Dictionary<string, string> vorschlaege = new();
     private readonly Dictionary<string, string> leitfadenFehler = new();
-    private string? erstellt;
+    private string? inErstellung;
     private string? ersetzenFragen;
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
@@ -342,7 +342,7 @@ public class BranchenSeite : ComponentBase
             builder.OpenElement(158, "button");
             builder.AddAttribute(159, "class", "zweitrangig");
             builder.AddAttribute(160, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => LeitfadenErstellenAsync(aufgabe)));
-            builder.AddAttribute(161, "disabled", erstellt is not null || Modus.IstAbnahme);
+            builder.AddAttribute(161, "disabled", inErstellung is not null || Modus.IstAbnahme);
             builder.AddAttribute(162, Bereich);
             builder.AddMarkupContent(163, "Gesprächsleitfaden mit KI erstellen");
             builder.CloseElement();
@@ -351,7 +351,7 @@ public class BranchenSeite : ComponentBase
             builder.CloseElement();
         }
 
-        if (erstellt == vorschlagSchluessel)
+        if (inErstellung == vorschlagSchluessel)
         {
             builder.AddMarkupContent(166, "<p class=\"hinweis\" b-mhxa25gxl8>Der Leitfaden wird erstellt …</p>");
         }
@@ -592,7 +592,7 @@ public class BranchenSeite : ComponentBase
 
     private async Task LeitfadenErstellenAsync(Aufgabe aufgabe)
     {
-        if (bearbeitung is null || erstellt is not null || Modus.IstAbnahme)
+        if (bearbeitung is null || inErstellung is not null || Modus.IstAbnahme)
         {
             return;
         }
@@ -601,7 +601,7 @@ public class BranchenSeite : ComponentBase
         {
             return;
         }
-        erstellt = schluessel;
+        inErstellung = schluessel;
         leitfadenFehler.Remove(schluessel);
         try
         {
@@ -618,7 +618,7 @@ public class BranchenSeite : ComponentBase
         }
         finally
         {
-            erstellt = null;
+            inErstellung = null;
         }
     }
 

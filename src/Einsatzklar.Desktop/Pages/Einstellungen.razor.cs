@@ -702,14 +702,14 @@ public class Einstellungen : ComponentBase
         _ => "Standard"
     };
 
-    private static RenderFragment Option(string wert, string text, bool gewaehlt) => __builder2 =>
+    private static RenderFragment Option(string wert, string text, bool gewaehlt) => builder =>
     {
-        __builder2.OpenElement(350, "option");
-        __builder2.AddAttribute(351, "value", wert);
-        __builder2.AddAttribute(352, "selected", gewaehlt);
-        __builder2.AddAttribute(353, Scope);
-        __builder2.AddContent(354, text);
-        __builder2.CloseElement();
+        builder.OpenElement(350, "option");
+        builder.AddAttribute(351, "value", wert);
+        builder.AddAttribute(352, "selected", gewaehlt);
+        builder.AddAttribute(353, Scope);
+        builder.AddContent(354, text);
+        builder.CloseElement();
     };
 
     private async Task DatenschutzSpeichernAsync()

@@ -69,7 +69,7 @@ public class Wissensbasis : ComponentBase
                 builder.AddContent(11, art == WissensArt.Frage ? "Frage" : "Titel");
                 builder.AddMarkupContent(12, "\r\n                    ");
                 builder.OpenElement(13, "input");
-                builder.AddAttribute(14, "maxlength", 200);
+                builder.AddAttribute(14, "maxlength", WissensVerwaltung.MaxTitel);
                 builder.AddAttribute(15, "value", BindConverter.FormatValue(eintrag.Titel));
                 builder.AddAttribute(16, "onchange", EventCallback.Factory.CreateBinder(this, wert => eintrag.Titel = wert, eintrag.Titel));
                 builder.SetUpdatesAttributeName("value");
@@ -82,7 +82,7 @@ public class Wissensbasis : ComponentBase
                 builder.AddMarkupContent(20, "\r\n                    ");
                 builder.OpenElement(21, "textarea");
                 builder.AddAttribute(22, "rows", "3");
-                builder.AddAttribute(23, "maxlength", 2000);
+                builder.AddAttribute(23, "maxlength", WissensVerwaltung.MaxInhalt);
                 builder.AddAttribute(24, "value", BindConverter.FormatValue(eintrag.Inhalt));
                 builder.AddAttribute(25, "onchange", EventCallback.Factory.CreateBinder(this, wert => eintrag.Inhalt = wert, eintrag.Inhalt));
                 builder.SetUpdatesAttributeName("value");
@@ -102,7 +102,7 @@ public class Wissensbasis : ComponentBase
             builder.OpenElement(31, "button");
             builder.AddAttribute(32, "class", "zweitrangig");
             builder.AddAttribute(33, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Hinzufuegen(art)));
-            builder.AddContent(34, Hinzufuegen(art, true));
+            builder.AddContent(34, HinzufuegenText(art));
             builder.CloseElement();
 
             builder.CloseElement();
@@ -162,7 +162,7 @@ public class Wissensbasis : ComponentBase
         _ => "Sonstige Informationen",
     };
 
-    private static string Hinzufuegen(WissensArt art, bool nurText) => art switch
+    private static string HinzufuegenText(WissensArt art) => art switch
     {
         WissensArt.Leistung => "Leistung hinzufügen",
         WissensArt.Zustaendigkeit => "Zuständigkeit hinzufügen",
