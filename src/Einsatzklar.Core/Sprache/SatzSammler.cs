@@ -20,21 +20,21 @@ public sealed class SatzSammler
         }
 
         var fertig = new List<string>();
-        string vorObergrenze = "";
+        string angefangen = "";
         for (int i = 0; i < sätze.Count - 1; i++)
         {
-            vorObergrenze = vorObergrenze.Length == 0 ? sätze[i] : $"{vorObergrenze} {sätze[i]}";
-            if (Saetze.IstEigenerSatz(vorObergrenze))
+            angefangen = angefangen.Length == 0 ? sätze[i] : $"{angefangen} {sätze[i]}";
+            if (Saetze.IstEigenerSatz(angefangen))
             {
-                fertig.Add(vorObergrenze);
-                vorObergrenze = "";
+                fertig.Add(angefangen);
+                angefangen = "";
             }
         }
 
         // Das allerletzte Stück ist der unfertige Rest. Was davor noch kein eigener Satz war,
         // bleibt mit ihm im Puffer.
         string rest = _puffer[_puffer.LastIndexOf(sätze[^1], StringComparison.Ordinal)..];
-        _puffer = vorObergrenze.Length == 0 ? rest : $"{vorObergrenze} {rest}";
+        _puffer = angefangen.Length == 0 ? rest : $"{angefangen} {rest}";
         return fertig;
     }
 

@@ -1,4 +1,5 @@
 using System.Threading.Channels;
+using Microsoft.Extensions.Logging;
 
 namespace Einsatzklar.Core.Sprache;
 
@@ -31,7 +32,7 @@ public sealed partial class SprachGespraech
             }
             catch (Exception fehler) when (!ct.IsCancellationRequested)
             {
-                Microsoft.Extensions.Logging.LoggerExtensions.LogError(_logger, fehler, "Begrüßung konnte nicht gesprochen werden");
+                _logger.LogError(fehler, "Begrüßung konnte nicht gesprochen werden");
             }
 
             Aussage? nichtGehoert = null;
@@ -182,7 +183,7 @@ public sealed partial class SprachGespraech
                 if (antwort.IsCompleted && !antwort.IsCompletedSuccessfully)
                 {
                     ansage.Verwerfen();
-                    Microsoft.Extensions.Logging.LoggerExtensions.LogError(_logger, antwort.Exception, "Antwort konnte nicht erzeugt werden");
+                    _logger.LogError(antwort.Exception, "Antwort konnte nicht erzeugt werden");
                     await FestenSatzSprechenAsync(FehlerAntwort, ct);
                     return null;
                 }
@@ -193,7 +194,7 @@ public sealed partial class SprachGespraech
                 }
                 catch (Exception fehler) when (!ct.IsCancellationRequested)
                 {
-                    Microsoft.Extensions.Logging.LoggerExtensions.LogError(_logger, fehler, "Antwort abgebrochen");
+                    _logger.LogError(fehler, "Antwort abgebrochen");
                 }
                 ansage.Abschliessen();
             }
@@ -204,7 +205,7 @@ public sealed partial class SprachGespraech
             }
             catch (Exception fehler) when (!ct.IsCancellationRequested)
             {
-                Microsoft.Extensions.Logging.LoggerExtensions.LogError(_logger, fehler, "Antwort konnte nicht gesprochen werden");
+                _logger.LogError(fehler, "Antwort konnte nicht gesprochen werden");
             }
 
             if (ansage.Wiedergabebeginn is { } beginn)

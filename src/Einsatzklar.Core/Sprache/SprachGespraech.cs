@@ -244,7 +244,7 @@ public sealed partial class SprachGespraech
             return;
         }
         AussagenNachUnterbrechung = uebernommen.Count;
-        Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(_logger, "{Anzahl} Aussage(n) nach der unterbrochenen Sicherheitsansage in den Gesprächsverlauf übernommen", uebernommen.Count);
+        _logger.LogInformation("{Anzahl} Aussage(n) nach der unterbrochenen Sicherheitsansage in den Gesprächsverlauf übernommen", uebernommen.Count);
         _dialog.NachDenSicherheitshinweisenGesagt(uebernommen);
         if (_fallAGefahrText is { } gefahr && uebernommen.Any(u => gefahr.StartsWith(u.TrimEnd('…'), StringComparison.Ordinal)))
         {
@@ -372,7 +372,7 @@ public sealed partial class SprachGespraech
             _wiederaufnahmeVerbraucht = true;
             Wiederaufnahmen++;
             stand = Sicherheitsstand.Wiederaufnahme;
-            Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(_logger, "Unterbrochene Sicherheitssätze werden mit der nächsten Antwort einmal wiederholt ({Anzahl})", offen.Count);
+            _logger.LogInformation("Unterbrochene Sicherheitssätze werden mit der nächsten Antwort einmal wiederholt ({Anzahl})", offen.Count);
         }
         else
         {
@@ -423,13 +423,13 @@ public sealed partial class SprachGespraech
             {
                 GefahrHinweiseInFallA += gefahren.Count;
                 _zusaetzlichGesprochen.AddRange(hinweise);
-                Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(_logger, "Neue Gefahr während der Abschlussantwort: Soforthinweis vor dem Gesprächsende");
+                _logger.LogInformation("Neue Gefahr während der Abschlussantwort: Soforthinweis vor dem Gesprächsende");
             }
             if (wiederholen.Count > 0)
             {
                 _wiederaufnahmeVerbraucht = true;
                 Wiederaufnahmen++;
-                Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(_logger, "Unterbrochene Sicherheitssätze werden vor dem Gesprächsende einmal wiederholt ({Anzahl})", wiederholen.Count);
+                _logger.LogInformation("Unterbrochene Sicherheitssätze werden vor dem Gesprächsende einmal wiederholt ({Anzahl})", wiederholen.Count);
             }
 
             Ansage gesprochen = await SicherheitssaetzeSprechenAsync(hinweise.Concat(wiederholen), ct);
@@ -446,7 +446,7 @@ public sealed partial class SprachGespraech
                 List<string> weitereHinweise = weitere.SelectMany(g => Saetze.Zerlegen(Gefahrensignal.Hinweis(g))).ToList();
                 GefahrHinweiseInFallA += weitere.Count;
                 _zusaetzlichGesprochen.AddRange(weitereHinweise);
-                Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(_logger, "Weitere neue Gefahr während der Wiederholung: Soforthinweis");
+                _logger.LogInformation("Weitere neue Gefahr während der Wiederholung: Soforthinweis");
                 gesprochen = await SicherheitssaetzeSprechenAsync(weitereHinweise, ct);
             }
         }
@@ -455,7 +455,7 @@ public sealed partial class SprachGespraech
         }
         catch (Exception fehler)
         {
-            Microsoft.Extensions.Logging.LoggerExtensions.LogError(_logger, fehler, "Wiederholung der Sicherheitssätze fehlgeschlagen");
+            _logger.LogError(fehler, "Wiederholung der Sicherheitssätze fehlgeschlagen");
         }
     }
 
@@ -482,11 +482,11 @@ public sealed partial class SprachGespraech
             while (_lautsprecher.AusgabeAktiv)
             {
                 bool uebrig = false;
-                foreach ((string riegel, Sicherheitssatz satz) in _unbelegteSicherheitssaetze.ToArray())
+                foreach ((string text, Sicherheitssatz satz) in _unbelegteSicherheitssaetze.ToArray())
                 {
                     if (Belegt(satz))
                     {
-                        _unbelegteSicherheitssaetze.Remove(riegel);
+                        _unbelegteSicherheitssaetze.Remove(text);
                     }
                     else if (satz.Beleg is { } beleg && _lautsprecher.AbschnittOffen(beleg))
                     {
@@ -505,7 +505,7 @@ public sealed partial class SprachGespraech
             QuittungenGewartet = _zeit.GetElapsedTime(beginn);
             if (QuittungenGewartet > TimeSpan.FromMilliseconds(15))
             {
-                Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(_logger, "Auf Quittungen der Sicherheitssätze {Ms} ms gewartet", (int)QuittungenGewartet.TotalMilliseconds);
+                _logger.LogInformation("Auf Quittungen der Sicherheitssätze {Ms} ms gewartet", (int)QuittungenGewartet.TotalMilliseconds);
             }
         }
     }
@@ -577,7 +577,7 @@ public sealed partial class SprachGespraech
         string[] hinweise = gefahren.SelectMany(g => Saetze.Zerlegen(Gefahrensignal.Hinweis(g))).ToArray();
         GefahrHinweiseNachAbschluss += gefahren.Count;
         _zusaetzlichGesprochen.AddRange(hinweise);
-        Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(_logger, "Neue Gefahr nach der Abschlussansage: Soforthinweis vor dem Gesprächsende");
+        _logger.LogInformation("Neue Gefahr nach der Abschlussansage: Soforthinweis vor dem Gesprächsende");
         _dialog.GefahrNachAbschlussansageFesthalten(aussage, string.Join(" ", hinweise));
         Ansage neu = await SicherheitssaetzeSprechenAsync(hinweise, ct);
         _quittungenAb = _zeit.GetTimestamp();
@@ -661,7 +661,7 @@ public sealed partial class SprachGespraech
             TimeSpan seitAktivitaet = _zeit.GetElapsedTime(Interlocked.Read(in _letzteSprachaktivitaet));
             if (_aeusserungLaeuft && seitAktivitaet > HaengendeAeusserung)
             {
-                Microsoft.Extensions.Logging.LoggerExtensions.LogWarning(_logger, "Äußerung ohne Endergebnis seit {Ms} ms, wird als beendet behandelt", (int)seitAktivitaet.TotalMilliseconds);
+                _logger.LogWarning("Äußerung ohne Endergebnis seit {Ms} ms, wird als beendet behandelt", (int)seitAktivitaet.TotalMilliseconds);
                 _aeusserungLaeuft = false;
             }
             if (_aeusserungLaeuft || aussagen.TryPeek(out _))
@@ -699,7 +699,7 @@ public sealed partial class SprachGespraech
                 if (!stilleGemeldet)
                 {
                     stilleGemeldet = true;
-                    Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(_logger, "Satzende bestätigt nach {Stille} ms Stille, Antwort noch nicht bereit", (int)fehlend.TotalMilliseconds);
+                    _logger.LogInformation("Satzende bestätigt nach {Stille} ms Stille, Antwort noch nicht bereit", (int)fehlend.TotalMilliseconds);
                     Setze(SprachZustand.Denkt);
                 }
                 if (laufend is null && FuellsatzNachDenkpause > TimeSpan.Zero
@@ -758,7 +758,7 @@ public sealed partial class SprachGespraech
         }
         neu.Abschliessen();
 
-        Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(_logger, "Neue Gefahr nach vorbereiteter Abschlussantwort: Soforthinweis statt der alten Antwort");
+        _logger.LogInformation("Neue Gefahr nach vorbereiteter Abschlussantwort: Soforthinweis statt der alten Antwort");
 
         _dialog.GefahrNachAbschlussFesthalten(aussage, string.Join(" ", gesprochen.Concat(abschnitte.Select(a => a.Text))));
         return neu;
@@ -791,7 +791,7 @@ public sealed partial class SprachGespraech
         }
         _fuellsatzUnterbrochen = false;
         ZeitgesteuerteFuellsaetze++;
-        Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(_logger, "Keine Antwort nach {Ms} ms: Füllsatz", (int)FuellsatzNachDenkpause.TotalMilliseconds);
+        _logger.LogInformation("Keine Antwort nach {Ms} ms: Füllsatz", (int)FuellsatzNachDenkpause.TotalMilliseconds);
 
         try
         {
@@ -805,7 +805,7 @@ public sealed partial class SprachGespraech
         }
         catch (OperationCanceledException)
         {
-            Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(_logger, "Füllsatz abgebrochen");
+            _logger.LogInformation("Füllsatz abgebrochen");
             try
             {
                 await _lautsprecher.WiedergabeVerwerfenAsync();
@@ -817,7 +817,7 @@ public sealed partial class SprachGespraech
         }
         catch (Exception fehler)
         {
-            Microsoft.Extensions.Logging.LoggerExtensions.LogWarning(_logger, "Füllsatz nicht gesprochen ({Fehlertyp})", fehler.GetType().Name);
+            _logger.LogWarning("Füllsatz nicht gesprochen ({Fehlertyp})", fehler.GetType().Name);
             return;
         }
         finally
@@ -874,7 +874,7 @@ public sealed partial class SprachGespraech
                 {
                     continue; // Der Anrufer spricht noch: weiter warten statt nachzufragen.
                 }
-                Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(_logger, "Keine Antwort auf die Frage seit {Sekunden} s, einmalige Nachfrage", (int)NachfrageNachStille.TotalSeconds);
+                _logger.LogInformation("Keine Antwort auf die Frage seit {Sekunden} s, einmalige Nachfrage", (int)NachfrageNachStille.TotalSeconds);
                 await FestenSatzSprechenAsync(NachfrageAntwort, ct);
                 Setze(SprachZustand.HoertZu);
                 break;
@@ -895,7 +895,7 @@ public sealed partial class SprachGespraech
         }
         catch (Exception fehler) when (!ct.IsCancellationRequested)
         {
-            Microsoft.Extensions.Logging.LoggerExtensions.LogError(_logger, fehler, "Fester Satz konnte nicht gesprochen werden");
+            _logger.LogError(fehler, "Fester Satz konnte nicht gesprochen werden");
         }
     }
 
@@ -921,8 +921,7 @@ public sealed partial class SprachGespraech
             _zeit.GetElapsedTime(ersterSatz, beginn),
             _zeit.GetElapsedTime(aussage.Zeitpunkt, beginn));
         _messungen.Add(messung);
-        Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(
-            _logger,
+        _logger.LogInformation(
             "Runde {Runde}: Wartezeit ab Sprechende {Wartezeit} ms (Erkennung {Erkennung} ms, erster Satz von Claude {ErsterSatz} ms, Claude fertig {Claude} ms mit {Aufrufe} Aufruf(en), Sprachausgabe erster Satz {Synthese} ms)",
             _messungen.Count,
             (int)messung.Wartezeit.TotalMilliseconds,
@@ -967,16 +966,16 @@ public sealed partial class SprachGespraech
 
                     if (UnterbrechenErlaubt && sprachAusAusgabe && !istEcho && wortzahl >= UnterbrechungAbWoertern)
                     {
-                        Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(_logger, "Unterbrechung durch den Anrufer nach {Woerter} erkannten Wörtern", wortzahl);
+                        _logger.LogInformation("Unterbrechung durch den Anrufer nach {Woerter} erkannten Wörtern", wortzahl);
                         Unterbrechen();
                     }
                     Geaendert?.Invoke();
                     continue;
                 }
 
-                long endeVorlteilung = _zeit.GetTimestamp();
-                long satzende = letztesZwischenergebnis ?? endeVorlteilung;
-                TimeSpan? spracherkennung = letztesZwischenergebnis is { } z ? _zeit.GetElapsedTime(z, endeVorlteilung) : null;
+                long ergebnisZeitpunkt = _zeit.GetTimestamp();
+                long satzende = letztesZwischenergebnis ?? ergebnisZeitpunkt;
+                TimeSpan? spracherkennung = letztesZwischenergebnis is { } z ? _zeit.GetElapsedTime(z, ergebnisZeitpunkt) : null;
                 letztesZwischenergebnis = null;
                 Zwischentext = null;
                 bool kamWaehrendAnsage = begannWaehrendAnsage || sprachAusAusgabe;
@@ -990,13 +989,13 @@ public sealed partial class SprachGespraech
                     if (Echo.AngehaengteAntwort(transkript.Text, _letzteAnsage) is { } antwort)
                     {
                         // Hinter dem Echo folgen eigene Worte des Anrufers: diese werden als Aussage übernommen.
-                        Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(_logger, "Echo mit direkt angehängter Antwort ({Woerter} Wörter), Antwort wird übernommen", Echo.Wortzahl(antwort));
+                        _logger.LogInformation("Echo mit direkt angehängter Antwort ({Woerter} Wörter), Antwort wird übernommen", Echo.Wortzahl(antwort));
                         Interlocked.Exchange(ref _letzteSprachaktivitaet, satzende);
-                        aussagen.TryWrite(new Aussage(antwort, spracherkennung, endeVorlteilung, satzende));
+                        aussagen.TryWrite(new Aussage(antwort, spracherkennung, ergebnisZeitpunkt, satzende));
                     }
                     else
                     {
-                        Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(_logger, "Echo der eigenen Ansage ignoriert ({Woerter} Wörter)", wortzahl);
+                        _logger.LogInformation("Echo der eigenen Ansage ignoriert ({Woerter} Wörter)", wortzahl);
                     }
                     Geaendert?.Invoke();
                     continue;
@@ -1004,12 +1003,12 @@ public sealed partial class SprachGespraech
 
                 if (sprachAusAusgabe)
                 {
-                    Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(_logger, "Aussage während der Ansage ({Woerter} Wörter) wird danach beantwortet", wortzahl);
+                    _logger.LogInformation("Aussage während der Ansage ({Woerter} Wörter) wird danach beantwortet", wortzahl);
                 }
                 Interlocked.Exchange(ref _letzteSprachaktivitaet, satzende);
                 if (!string.IsNullOrWhiteSpace(transkript.Text))
                 {
-                    aussagen.TryWrite(new Aussage(transkript.Text.Trim(), spracherkennung, endeVorlteilung, satzende));
+                    aussagen.TryWrite(new Aussage(transkript.Text.Trim(), spracherkennung, ergebnisZeitpunkt, satzende));
                 }
                 _aeusserungLaeuft = false;
                 Geaendert?.Invoke();
@@ -1046,7 +1045,7 @@ public sealed partial class SprachGespraech
         catch (Exception fehler)
         {
             // Im Zweifel den Text unverändert sprechen.
-            Microsoft.Extensions.Logging.LoggerExtensions.LogWarning(_logger, "Nummernaufbereitung übersprungen ({Fehlertyp})", fehler.GetType().Name);
+            _logger.LogWarning("Nummernaufbereitung übersprungen ({Fehlertyp})", fehler.GetType().Name);
             return satz;
         }
     }
@@ -1197,7 +1196,7 @@ public sealed partial class SprachGespraech
             CancellationToken token = _wiedergabe.Token;
             _ = Task.Run(async () =>
             {
-                Exception? halt = null;
+                Exception? syntheseFehler = null;
                 try
                 {
                     await foreach (ReadOnlyMemory<byte> block in _g._ausgabe.SprechenGestreamtAsync(sprechtext, token))
@@ -1211,11 +1210,11 @@ public sealed partial class SprachGespraech
                 }
                 catch (Exception fehler)
                 {
-                    halt = fehler;
+                    syntheseFehler = fehler;
                 }
                 finally
                 {
-                    puffer.Writer.TryComplete(halt);
+                    puffer.Writer.TryComplete(syntheseFehler);
                 }
             }, CancellationToken.None);
             _saetze.Writer.TryWrite(eintrag);

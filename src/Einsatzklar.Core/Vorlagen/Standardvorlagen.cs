@@ -4,7 +4,7 @@ using Einsatzklar.Core.Domain;
 namespace Einsatzklar.Core.Vorlagen;
 
 /// <summary>
-/// Die vom Gerät mitgebrachten Starter-Vorlagen (Architektur §11.5, Phase 1 II.5a).
+/// Die vom Gerät mitgebrachten Starter-Vorlagen (Architektur §11.5).
 ///
 /// Standardvorlage ist das Handwerk — die Kernbranche; Phase 1 folgt dem SHK-Pilot
 /// (Einsatzklar_Design_v1.md §6.12). Die SHK-Feldnamen stehen hier verbindlich.
@@ -44,7 +44,7 @@ public static class Standardvorlagen
 
     public static Branche Standard() => HandwerkVorlage();
 
-    // ---- SHK/Handwerk (Phase 1) ----
+    // ---- SHK/Handwerk ----
 
     private static Branche HandwerkVorlage()
     {

@@ -113,13 +113,13 @@ public sealed class Oeffnungszeiten
                     f => $"{f.Beginn:HH\\:mm}–{f.Ende:HH\\:mm}")));
         }
 
-        var vorhaltungen = Schliesszeiten
+        var schliesszeiten = Schliesszeiten
             .Where(s => abHeute is null || s.Bis >= abHeute)
             .OrderBy(s => s.Von).ToList();
-        if (vorhaltungen.Count > 0)
+        if (schliesszeiten.Count > 0)
         {
             text.Append(". Geschlossen: ");
-            text.Append(string.Join(", ", vorhaltungen.Select(s =>
+            text.Append(string.Join(", ", schliesszeiten.Select(s =>
                 (s.Von == s.Bis
                     ? Datum(s.Von)
                     : $"{Datum(s.Von)} bis {Datum(s.Bis)}")

@@ -144,14 +144,14 @@ public sealed class WissensVerwaltung(IWissensAblage ablage)
 
             for (var i = 0; i < tagesfenster.Count; i++)
             {
-                var fenster0 = tagesfenster[i];
-                if (fenster0.Ende <= fenster0.Beginn)
+                var zeitfenster = tagesfenster[i];
+                if (zeitfenster.Ende <= zeitfenster.Beginn)
                 {
                     fehler.Add(
                         $"{name}: Das Ende muss nach dem Beginn liegen (keine Zeiten über Mitternacht).");
                 }
 
-                if (i > 0 && fenster0.Beginn < tagesfenster[i - 1].Ende)
+                if (i > 0 && zeitfenster.Beginn < tagesfenster[i - 1].Ende)
                 {
                     fehler.Add($"{name}: Die Zeitfenster überschneiden sich.");
                 }
@@ -160,8 +160,8 @@ public sealed class WissensVerwaltung(IWissensAblage ablage)
                 {
                     Wochentag = tag.Key,
                     Nummer = i + 1,
-                    Beginn = fenster0.Beginn,
-                    Ende = fenster0.Ende,
+                    Beginn = zeitfenster.Beginn,
+                    Ende = zeitfenster.Ende,
                 });
             }
         }
